@@ -1,0 +1,82 @@
+using System;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using StoreManager.PurchaseOrderProcess;
+using System.Data;
+using System.Windows.Forms;
+
+namespace StoreManager.PurchaseOrderProcess
+{
+    class PurchaseOrderProcessfornbw : PurchaseOrderProcessBase
+    {
+        public override void BeforePchPlan(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
+        {
+            try
+            {
+                string getShtNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
+                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null, "获取采购计划NO");
+                string shtNo = GetResultStrinFormSQL(getShtNo, sqlCmd);
+                if (!string.IsNullOrEmpty(shtNo))
+                {
+                    debugLog.displayLog("取到的采购计划新单号:" + shtNo, "");
+                    jOrder["jOrder"] = shtNo;
+                }
+                else
+                {
+                    throw new Exception("取到采购订单No为空");
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("取采购计划新单号出现异常,错误为: " + ex.Message.ToString());
+            }
+        }
+
+        public override void BeforeOrdTmp(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
+        {
+            try
+            {
+
+                string getShtNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
+                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null, "获取采购计划NO");
+                string shtNo = GetResultStrinFormSQL(getShtNo, sqlCmd);
+                if (!string.IsNullOrEmpty(shtNo))
+                {
+                    debugLog.displayLog("取到的采购记录新单号:" + shtNo, "");
+                    jOrder["jrOrder"] = shtNo;
+                }
+                else
+                {
+
+                    throw new Exception("取到的采购记录新单号" );
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("取到的采购记录新单号,错误为: " + ex.Message.ToString());
+            }
+
+
+        }
+
+        protected override JObject getUsingTable()
+        {
+            JObject result = new JObject();
+            result["UsingTableName"] = "t_pos_hz";
+            result["TimeColumnName"] = "rq";
+            return result;
+        }
+
+        protected override string GetSqlforNewDrugCode()
+        {
+            if (string.IsNullOrEmpty(SysConfigRequest.Instance.SqlStrForNewDrugCode))
+            {
+                return ("select top 1 'SP'+ right('0000000000000'+cast(substring(spid,3,13)+1 as varchar),13) FROM t_sp_info  order by spid desc");
+            }
+            else
+            {
+                return SysConfigRequest.Instance.SqlStrForNewDrugCode;
+            }
+        }
+    }
+}

@@ -1,0 +1,648 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.OleDb;
+using System.Linq;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using StoreManager.util;
+using StoreManager.业务处理;
+
+namespace StoreManager.PurchaseOrderProcess
+{
+    /// <summary>
+    /// 采购管理
+    /// </summary>
+    class PurchaseOrderProcessforst : PurchaseOrderProcessBase
+    {
+
+        public string getNewSheetIdByProcedureForST(string type, Log debuglog)
+        {
+
+
+
+            try
+            {
+
+
+                string leftpart = GetResultStrinFormSQL(
+                   "select  RIGHT( Format(date(),'yyyyMMdd'),6) +'0000'+  iif(COUNT(*)>0 ,Mid(MAX(ID),11,2) ,'01')as leftpart from " + type + "_ZB ");
+
+
+
+                string num = GetResultStrinFormSQL(
+                    "select  iif(COUNT(*)>0,max(LSH)+1,1)    as num from  GG_LSH where DJLX ='" + type + "' and  RQ = Format(date(),'yyyyMMdd')");
+
+                string result = "";
+                if (!string.IsNullOrEmpty(num))
+                {
+
+                    // 表示还差几位
+                    int temp = 4 - num.Length;
+
+                    for (int i = 0; i < temp; i++)
+                    {
+
+                        result += "0";
+
+                    }// end for
+
+
+                    result += num;
+                    result = leftpart + result;
+                }
+                else
+                {
+
+                    result = leftpart + "0001";
+
+                }
+
+                debuglog.displayLog(result, "");
+
+                return result;
+
+
+
+            }
+            catch (Exception e)
+            {
+
+
+                debuglog.displayLog(e.Message, "");
+
+                throw new Exception(e.Message, e);
+
+
+            }
+
+        }
+
+        public override void BeforePchSht(IDbConnection sqlConn, IDbCommand sqlCmd, ref JObject jOrder, Log debugLog)
+        {
+
+            //产生新的sheetId;
+
+            pchShtSheetId = getNewSheetIdByProcedureForST("RKD", debugLog);
+            jOrder["shtSheetId"] = pchShtSheetId;
+
+
+
+            pchShtSheetId = getNewSheetIdByProcedureForST("SHD", debugLog);
+            jOrder["SHDShtSheetId"] = pchShtSheetId;
+
+
+            pchShtSheetId = getNewSheetIdByProcedureForST("DHD", debugLog);
+            jOrder["DHDShtSheetId"] = pchShtSheetId;
+
+
+            pchShtSheetId = getNewSheetIdByProcedureForST("YSD", debugLog);
+            jOrder["YSDShtSheetId"] = pchShtSheetId;
+
+
+
+
+
+
+
+        }
+
+
+        public override int proOrderInsertForPchSht(IDbConnection sqlConn, IDbCommand sqlCmd, JObject jOrder, Log debugLog)
+        {
+
+            string tempSqlStrForInsertPchShtOrder = SysConfigRequest.Instance.SqlStrForInsertPchShtOrder;
+            string tempSqlStrForInsertPchShtDetail = SysConfigRequest.Instance.SqlStrForInsertPchShtDetail;
+            string tempSqlStrForInsertPchShtOtherItem = SysConfigRequest.Instance.SqlStrForInsertPchShtOtherItem;
+
+            string tempSqlStrForUpdatePchShtOrder = SysConfigRequest.Instance.SqlStrForUpdatePchShtOrder;
+            string tempSqlStrForUpdatePchShtDetail = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
+            string tempSqlStrForUpdatePchShtOtherItem = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
+
+
+
+            string localSqlStrForInsertPchShtOrder = tempSqlStrForInsertPchShtOrder;
+            string localSqlStrForInsertPchShtDetail = tempSqlStrForInsertPchShtDetail;
+            string localSqlStrForInsertPchShtOtherItem = tempSqlStrForInsertPchShtOtherItem;
+
+            string localSqlStrForUpdatePchShtOrder = tempSqlStrForUpdatePchShtOrder;
+            string localSqlStrForUpdatePchShtDetail = tempSqlStrForUpdatePchShtDetail;
+            string localSqlStrForUpdatePchShtOtherItem = tempSqlStrForUpdatePchShtOtherItem;
+
+            // 为了插入其他表使用
+            int orderId = (int)jOrder["orderId"];
+
+            string shtSheetId = jOrder["shtSheetId"].ToString();
+
+
+            int iiii = 0;
+            int colIndex = 0;
+
+            if (iiii == 0)
+            {
+                string maxXH = GetResultStrinFormSQL("select IIF(COUNT(*)>0,max(XH),'1001')   from RKD_MX");
+
+
+
+                JToken details = jOrder["details"];
+                int index = 1;
+                int qtyHj = 0;
+
+
+                decimal priceHj;
+
+
+                priceHj = 0;
+                foreach (JObject item in details)
+                {
+                    var drugCode = item["drugCode"].ToString();
+                    item["NB"] = index;// 暂时使用对药品编码进行编号
+                    item["XH"] = int.Parse(maxXH.Trim()) + index;
+
+                    index += 1;
+                    qtyHj += (int)item["qty"];
+                    priceHj += decimal.Parse(item["price"].ToString()) * (int)item["qty"];
+
+                    //执行语句
+
+                    //遍历明细表
+                    if (!tempSqlStrForInsertPchShtDetail.Equals(""))
+                    {
+                        localSqlStrForInsertPchShtDetail = JsonProcess.replaceStr(localSqlStrForInsertPchShtDetail, jOrder, item, "采购管理 明细插入");
+                        debugLog.displayLog(localSqlStrForInsertPchShtDetail, "");
+                        sqlCmd.CommandText = localSqlStrForInsertPchShtDetail;
+
+
+
+                        try
+                        {
+                            iiii = sqlCmd.ExecuteNonQuery();
+
+                        }
+                        catch (Exception ee)
+                        {
+                            debugLog.displayLog("插入采购明细表时出现异常", "");
+                            debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");//
+
+                            throw ee;
+                        }
+
+
+
+                        localSqlStrForInsertPchShtDetail = tempSqlStrForInsertPchShtDetail;
+
+                    }
+
+
+
+                }
+
+
+
+
+                //执行语句
+
+                //遍历汇总表
+                if (!tempSqlStrForInsertPchShtOrder.Equals(""))
+                {
+                    jOrder["qtyHj"] = qtyHj;
+                    jOrder["priceHj"] = priceHj;
+                    localSqlStrForInsertPchShtOrder = JsonProcess.replaceStr(localSqlStrForInsertPchShtOrder, jOrder, null, "采购订单 汇总插入");
+
+                    debugLog.displayLog(localSqlStrForInsertPchShtOrder, "");
+
+                    sqlCmd.CommandText = localSqlStrForInsertPchShtOrder;
+                    try
+                    {
+                        iiii = sqlCmd.ExecuteNonQuery();
+                    }
+                    catch (Exception ee)
+                    {
+                        debugLog.displayLog("插入采购汇总表时出现异常", "");
+                        debugLog.displayLog("异常订单号为：" + orderId, "");
+
+                        throw ee;
+                    }
+
+
+                }
+
+
+                //三个参数都为空表示参数错误
+                if (iiii == 0)
+                {
+
+                    debugLog.displayLog("插入采购汇总表时出现异常", "");
+                    debugLog.displayLog("异常订单号为：" + orderId, "");
+                    throw new Exception("插入汇总失败,可能选择了不存在的药品编码或供应商");
+                }
+
+
+
+
+
+
+                //执行语句
+
+                //遍历其他表
+                if (!tempSqlStrForInsertPchShtOtherItem.Equals(""))
+                {
+                    localSqlStrForInsertPchShtOtherItem = JsonProcess.replaceStr(localSqlStrForInsertPchShtOtherItem, jOrder, null, "采购管理 其它明细插入");
+
+
+                    debugLog.displayLog(localSqlStrForInsertPchShtOtherItem, "");
+                    sqlCmd.CommandText = localSqlStrForInsertPchShtOtherItem;
+                    try
+                    {
+                        iiii = sqlCmd.ExecuteNonQuery();
+                    }
+                    catch (Exception ee)
+                    {
+                        debugLog.displayLog("插入采购其它明细表时出现异常", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "处", "");
+
+                        throw ee;
+                    }
+
+
+                    localSqlStrForInsertPchShtOtherItem = tempSqlStrForInsertPchShtOtherItem;
+
+                }
+
+
+
+
+
+
+
+
+
+
+
+
+
+                //执行语句
+                if (!tempSqlStrForUpdatePchShtDetail.Equals(""))
+                {
+
+                    localSqlStrForUpdatePchShtDetail = JsonProcess.replaceStr(localSqlStrForUpdatePchShtDetail, jOrder, null, "采购管理 明细更新");
+
+
+                    debugLog.displayLog(localSqlStrForUpdatePchShtDetail, "");
+                    sqlCmd.CommandText = localSqlStrForUpdatePchShtDetail;
+                    try
+                    {
+                        iiii = sqlCmd.ExecuteNonQuery();
+                    }
+                    catch (Exception ee)
+                    {
+                        debugLog.displayLog("更新采购明细表时出现异常", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "处", "");
+
+                        throw ee;
+                    }
+
+
+
+                    localSqlStrForUpdatePchShtDetail = tempSqlStrForUpdatePchShtDetail;
+                }
+
+
+
+
+
+
+
+                //执行语句
+                if (!tempSqlStrForUpdatePchShtOtherItem.Equals(""))
+                {
+                    jOrder["Num"] = shtSheetId.Substring(shtSheetId.Length - 4, 4);
+                    localSqlStrForUpdatePchShtOtherItem = JsonProcess.replaceStr(localSqlStrForUpdatePchShtOtherItem, jOrder, null, "采购管理 其它明细更新");
+
+                    debugLog.displayLog(localSqlStrForUpdatePchShtOtherItem, "");
+                    sqlCmd.CommandText = localSqlStrForUpdatePchShtOtherItem;
+                    try
+                    {
+                        iiii = sqlCmd.ExecuteNonQuery();
+                    }
+                    catch (Exception ee)
+                    {
+                        debugLog.displayLog("更新采购其他明细表时出现异常", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "处", "");
+
+                        throw ee;
+                    }
+
+
+                    colIndex = iiii;
+                    localSqlStrForUpdatePchShtOtherItem = tempSqlStrForUpdatePchShtOtherItem;
+
+                }
+
+
+
+
+
+
+            }
+
+
+            localSqlStrForInsertPchShtOrder = tempSqlStrForInsertPchShtOrder;
+            return colIndex;
+
+
+        }
+
+        protected string GetSqlforNewDrugCode(string LB)
+        {
+
+            string safeLB = LB.Trim().Replace("'", "''");
+
+
+
+            //没有配置用指定语句
+            if (SysConfigRequest.Instance.SqlStrForNewDrugCode.Equals(""))
+            {
+                return string.Format("select max(Clng(BM))+1 from BM_SP where LB like '{0}%' and len(BM)<10 and BM not like '0%'", safeLB);
+            }
+
+            else
+            {
+                return string.Format(SysConfigRequest.Instance.SqlStrForNewDrugCode, safeLB);
+            }
+
+
+
+
+
+        }
+
+        /// <summary>
+        /// 药品首营资料插入时对特殊值的处理
+        /// 这个处理的特点是直接操作requstObj，但是如果出现错误因为没有放大括号中，
+        /// 所以不会出现错误
+        /// 不为真的值其实应该是排除在括号中，但是没有括号只能特别对待
+        /// </summary>
+        /// <param name="requstObj"></param>
+        /// <returns>是否需要在主函数返回值</returns>
+        public override bool InitDrugInfo(string msgId, ref JObject requstObj, Log debugLog)
+        {
+
+            bool needReturn = false;
+            //检查数据资料是否齐全
+            if (requstObj == null || requstObj["data"] == null || !(requstObj["data"] is JObject))
+            {
+                needReturn = false;
+                debugLog.displayLog("socket收到的药品首营资料信息为空", "");
+
+                Dictionary<string, Object> dic = new Dictionary<string, Object>();
+                dic["drugCode"] = "";
+                //传回为空
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "socket收到的药品首营资料信息为空", dic, 4002));
+                SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
+                return needReturn;
+            }
+
+
+            JObject data = (JObject)requstObj["data"];
+
+
+
+
+            debugLog.displayLog("开始进行商品属性类别列表的处理", "");
+            try
+            {
+
+
+                //先进行属性处理，结合属性处理和SQL语句生成drugCode
+
+
+
+                data["goInnerOrderId"] = "";
+                data["goOrderId"] = "";
+                foreach (JObject item in (JArray)data["sorts"])
+                {
+                    if (item["sortListId"].ToString().Trim() == "1")
+                    {
+
+                        data["LB"] = item["sortId"].ToString();
+
+                    }
+                    else if (item["sortListId"].ToString().Trim() == "2")
+                    {
+
+                        data["JXMC"] = item["sortName"].ToString();
+
+                    }
+                    else if (item["sortListId"].ToString().Trim() == "3")
+                    {
+
+                        data["JLDW"] = item["sortName"].ToString();
+
+                    }
+                }
+
+                if (data["sorts"] != null && data["sorts"] is JArray)
+                {
+                    JArray sorts = data["sorts"] as JArray;
+
+                    for (int i = 0, sortCount = sorts.Count; i < sortCount; i++)
+                    {
+                        if (sorts[i] == null)
+                        {
+                            throw new Exception(String.Format("sorts[{0}]为空", i));
+                        }
+                        if (sorts[i]["sortListId"] == null)
+                        {
+                            throw new Exception(String.Format("sorts[{0}][sortListId]为空", i));
+                        }
+                        if (sorts[i]["sortId"] == null)
+                        {
+                            throw new Exception(String.Format("sorts[{0}][sortId]为空", i));
+                        }
+
+                        if (sorts[i]["sortName"] == null)
+                        {
+                            throw new Exception(String.Format("sorts[{0}][sortName]为空", i));
+                        }
+                        data["sortId_" + data["sorts"][i]["sortListId"]] = data["sorts"][i]["sortId"].ToString();
+                        data["sortName_" + data["sorts"][i]["sortListId"]] = data["sorts"][i]["sortName"].ToString();
+                    }
+                }
+
+                if (data["LB"] == null)
+                {
+                    String sql = string.Format("select TOP 1 LB from BM_SP ");
+
+                    String lb2 = GetResultStrinFormSQL(sql);
+                    data["LB"] = lb2;
+                }
+
+
+
+            }
+            catch (Exception e)
+            {
+                needReturn = false;
+                String errorString = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", e.Message.ToString());
+                debugLog.displayLog(errorString, "");
+                Dictionary<string, Object> dic = new Dictionary<string, Object>();
+                dic["drugCode"] = "";
+                //传回为空
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorString, dic, 4002));
+                SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
+                return needReturn;
+
+            }
+
+            debugLog.displayLog("商品属性类别列表的处理完成,开始生成新的drugCode", "");
+
+
+
+
+            try
+            {
+
+                String sql = GetSqlforNewDrugCode(data["LB"].ToString());
+                if (String.IsNullOrWhiteSpace(sql))
+                {
+                    needReturn = false;
+                    String errorString = string.Format("新建首营获取的商品编码sql为空");
+                    debugLog.displayLog(errorString, "");
+                    Dictionary<string, Object> dic = new Dictionary<string, Object>();
+                    dic["drugCode"] = "";
+                    //传回为空
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorString, dic, 4002));
+                    SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
+                    return needReturn;
+                }
+
+
+
+
+
+                if (data["drugCode"] == null || data["drugCode"].ToString().Equals(""))
+                {
+                    String resultDrugCode = "";
+
+                    sql = JsonProcess.replaceStr(sql, data, null, "药品首营新增首营药品编码");
+                    debugLog.displayLog("准备生成新的drugCode, 运行的sql为: " + sql, "");
+                    resultDrugCode = GetResultStrinFormSQL(sql);
+                    if (String.IsNullOrEmpty(resultDrugCode))
+                    {
+                        resultDrugCode = data["LB"].ToString().Trim() + "001";
+                    }
+                    data["drugCode"] = resultDrugCode;
+                }
+
+
+
+                //检查一下药品编码，是否正常生成；
+                if (data["drugCode"] == null || data["drugCode"].ToString().Equals(""))
+                {
+                    needReturn = false;
+                    String errorString = string.Format("新建首营获取的商品编码为空");
+                    debugLog.displayLog(errorString, "");
+                    Dictionary<string, Object> dic = new Dictionary<string, Object>();
+                    dic["drugCode"] = "";
+                    //传回为空
+                    debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorString, dic, 4002));
+                    SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
+                    return needReturn;
+
+                }
+
+
+
+
+
+
+                needReturn = true;
+                debugLog.displayLog("药品首营新增首营药品编码为: " + data["drugCode"].ToString(), "");
+
+
+            }
+            catch (Exception e)
+            {
+                needReturn = false;
+                String errorString = string.Format("新建首营获取的商品编码出错 错误为:{0}", e.Message.ToString());
+                debugLog.displayLog(errorString, "");
+                Dictionary<string, Object> dic = new Dictionary<string, Object>();
+                dic["drugCode"] = "";
+                //传回为空
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, errorString, dic, 4002));
+                SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
+                return needReturn;
+            }
+
+
+
+
+            return needReturn;
+
+
+
+        }
+
+
+        /// <summary>
+        /// 药品首营资料插入时查看药品编码是否存在
+        /// </summary>
+        /// <param name="requstObj"></param>
+        /// <returns>是否需要在主函数返回值</returns>
+        public override bool CheckDrugInfo(string msgId, ref JObject requstObj, Log debugLog)
+        {
+            bool needReturn = false;
+            debugLog.displayLog("药品首营开始查重", "");
+            JObject data = (JObject)requstObj["data"];
+
+
+            Dictionary<string, Object> dic = new Dictionary<string, Object>();
+
+            //检查一下药品编码，是否正常生成；
+            dic["drugCode"] = data["drugCode"].ToString();
+
+            try
+            {
+                String sql = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
+                sql = JsonProcess.replaceStr(sql, data, null, "药品编码查询");
+                debugLog.displayLog("药品首营查重sql语句" + sql, "");
+                String result = GetResultStrinFormSQL(sql);
+                if (!String.IsNullOrEmpty(result))
+                {
+                    needReturn = false;
+                }
+                else
+                {
+                    debugLog.displayLog("药品首营查重通过,没有该重复编码", "");
+
+                    needReturn = true;
+                }
+
+            }
+            catch (Exception e)
+            {
+                needReturn = false;
+                debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "");
+
+
+                debugLog.SendData(JsonProcess.readRemoteOrderInfoToJson(414, msgId, "创建药品首营资料失败", dic, 4003));
+                SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
+                return needReturn;
+            }
+
+            return needReturn;
+        }
+
+        protected override JObject getUsingTable()
+        {
+            return new JObject
+            {
+                ["UsingTableName"] = "XSD_ZB",
+                ["TimeColumnName"] = "cdate"
+            };
+        }
+    }
+}
