@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Data;
-using System.Data.SqlServerCe;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 

@@ -13,20 +13,20 @@ namespace StoreManager.PurchaseOrderProcess
         {           
             try
             {
-                string sql1forNo = Config.SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
+                string sql1forNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
                 sql1forNo = JsonProcess.replaceStr(sql1forNo, jOrder, null, "获取采购1订单NO");
                 string no1 = GetResultStrinFormSQL(sql1forNo, sqlCmd);
  
-                string sql2forNo = Config.SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
+                string sql2forNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
                 sql2forNo = JsonProcess.replaceStr(sql2forNo, jOrder, null, "获取采购2订单NO");
                 string no2 = GetResultStrinFormSQL(sql2forNo, sqlCmd);
  
-                string sql3forNo = Config.SysConfigRequest.Instance.SqlStrForInsertPchShtOtherItem;
+                string sql3forNo = SysConfigRequest.Instance.SqlStrForInsertPchShtOtherItem;
                 sql3forNo = JsonProcess.replaceStr(sql3forNo, jOrder, null, "获取采购3订单NO");
                 string no3 = GetResultStrinFormSQL(sql3forNo, sqlCmd);
 
 
-                string sqlforNo = Config.SysConfigRequest.Instance.SqlStrForUpdatePchShtOrder;
+                string sqlforNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtOrder;
                 sqlforNo = JsonProcess.replaceStr(sqlforNo, jOrder, null, "获取采购入库id");
                 string no = GetResultStrinFormSQL(sqlforNo, sqlCmd);
 
@@ -59,11 +59,11 @@ namespace StoreManager.PurchaseOrderProcess
         public override int proOrderInsertForPchOrdTmp(IDbConnection sqlConn, IDbCommand sqlCmd, JObject jOrder, Log debugLog)
         {
             //取出INSERT语句 
-            string sql2pchOrdCho = Config.SysConfigRequest.Instance.SqlStrForInsertPchOrdTmpOrder ;
-            string sql2pchOrdItem = Config.SysConfigRequest.Instance.SqlStrForInsertPchOrdTmpDetail ;
+            string sql2pchOrdCho = SysConfigRequest.Instance.SqlStrForInsertPchOrdTmpOrder ;
+            string sql2pchOrdItem = SysConfigRequest.Instance.SqlStrForInsertPchOrdTmpDetail ;
 
-            string sql2pchOrdChoU = Config.SysConfigRequest.Instance.SqlStrForUpdatePchOrdTmpOrder;
-            string sql2pchOrdItemU = Config.SysConfigRequest.Instance.SqlStrForUpdatePchOrdTmpDetail;
+            string sql2pchOrdChoU = SysConfigRequest.Instance.SqlStrForUpdatePchOrdTmpOrder;
+            string sql2pchOrdItemU = SysConfigRequest.Instance.SqlStrForUpdatePchOrdTmpDetail;
 
             string pchOrdCho = sql2pchOrdCho;
             string pchOrdItem = sql2pchOrdItem;
@@ -163,7 +163,7 @@ namespace StoreManager.PurchaseOrderProcess
 
         protected override string GetSqlforNewDrugCode()
         {
-            string sqlfornewdrugcode = Config.SysConfigRequest.Instance.SqlStrForNewDrugCode;
+            string sqlfornewdrugcode = SysConfigRequest.Instance.SqlStrForNewDrugCode;
             if (string.IsNullOrWhiteSpace(sqlfornewdrugcode))
             {
                 sqlfornewdrugcode = "select 'VAL_sortId_1'+RIGHT(REPLICATE('0',4)+isnull(CAST((select max(right(HH,(len(HH)-len('VAL_sortId_1'))))+1 from CSSPBMZD where LB='VAL_sortId_1' and len(a21)=6 )  as varchar(50)),'0001'),4)";

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Data;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using StoreManager.Domain;
 
 namespace StoreManager.PurchaseOrderProcess
 {
@@ -31,7 +30,7 @@ namespace StoreManager.PurchaseOrderProcess
                 // 取到本次应该生成单据的号码
                 jrOrderId = GetResultStrinFormSQL(SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem, sqlCmd);
                 debugLog.displayLog("取到的收货管理新单号：" + jrOrderId, "");
-                msg = msg + "  取到的收货管理新单号：" + jrOrderId;
+                OperationRecord = OperationRecord + "  取到的收货管理新单号：" + jrOrderId;
             }
             catch (Exception ex)
             {

@@ -29,7 +29,7 @@ namespace StoreManager.PurchaseOrderProcess
                 getNewBillNoNo(sheetType, ref jrInnerOrderId, ref jrOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货管理新单号：" + jrInnerOrderId, "");
 
-                LogContent += "  取到的收货管理新单号：" + jrInnerOrderId;
+                OperationRecord += "  取到的收货管理新单号：" + jrInnerOrderId;
 
             }
             catch (Exception ex)

@@ -30,7 +30,7 @@ namespace StoreManager.PurchaseOrderProcess
                 }
 
                 debugLog.displayLog("取到的采购计划新单号：" + jjInnerOrderId, "");
-                moreThanOneLogInfoForCurrentOpr = moreThanOneLogInfoForCurrentOpr + "  取到的采购计划新单号：" + jjInnerOrderId;
+                OperationRecord = OperationRecord + "  取到的采购计划新单号：" + jjInnerOrderId;
             }
             catch (Exception e)
             {
@@ -54,7 +54,7 @@ namespace StoreManager.PurchaseOrderProcess
                 getNewBiLLNoNoForbzl("JR", ref jdInnerOrderId, ref jdOrderId);
 
                 debugLog.displayLog("取到的采购记录新单号：" + jdInnerOrderId, "");
-                moreThanOneLogInfoForCurrentOpr = moreThanOneLogInfoForCurrentOpr + "  取到的采购记录新单号：" + jdInnerOrderId;
+                OperationRecord = OperationRecord + "  取到的采购记录新单号：" + jdInnerOrderId;
             }
             catch (Exception e)
             {
@@ -75,7 +75,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBiLLNoNoForbzl("GO", ref jrInnerOrderId, ref jrOrderId);
                 debugLog.displayLog("取到的收货管理新单号：" + jrInnerOrderId, "");
-                moreThanOneLogInfoForCurrentOpr = moreThanOneLogInfoForCurrentOpr + "  取到的收货管理新单号：" + jrInnerOrderId;
+                OperationRecord = OperationRecord + "  取到的收货管理新单号：" + jrInnerOrderId;
             }
             catch (Exception e)
             {

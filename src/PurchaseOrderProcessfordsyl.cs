@@ -1,5 +1,4 @@
 using System;
-using Common.Logging;
 using System.Collections;
 using Newtonsoft.Json.Linq;
 using System.Data;
@@ -265,7 +264,7 @@ namespace StoreManager.PurchaseOrderProcess
         }
 
 
-        public override bool proCreatDrugInfo(string msgId, ref JObject requstObj, Common.Logging.Log debugLog)
+        public override bool proCreatDrugInfo(string msgId, ref JObject requstObj, Log debugLog)
         {
             bool result = false;
             JObject jObj = (JObject)requstObj["data"];

@@ -24,7 +24,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 jrOrderId = GetResultStrinFormSQL(SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem,sqlCmd);
                 debugLog.displayLog("取到的收货管理新单号：" + jrOrderId,"");
-                sqlCmdForDebug = sqlCmdForDebug + "  取到的收货管理新单号：" + jrOrderId;
+                OperationRecord = OperationRecord + "  取到的收货管理新单号：" + jrOrderId;
             }
             catch (Exception exp)
             {

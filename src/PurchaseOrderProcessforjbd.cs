@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 using System.Data;
-using UtilTools;
 using MySql.Data.MySqlClient;
 
 
@@ -34,7 +33,7 @@ namespace StoreManager.PurchaseOrderProcess
                 //用来取当前生成的单号
                 jrOrderId = GetResultStrinFormSQL(SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem, sqlCmd);
                 debugLog.displayLog("取到的收货管理新单号：" + jrOrderId, "");
-                this.infoCollect = this.infoCollect + "  " + "取到的收货管理新单号：" + jrOrderId;
+                this.OperationRecord = this.OperationRecord + "  " + "取到的收货管理新单号：" + jrOrderId;
             }
             catch (Exception ex)
             {

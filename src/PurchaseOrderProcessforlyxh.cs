@@ -44,7 +44,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JD",ref jdInnerOrderId, ref jdOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的采购记录新单号：" + jdOrderId,"");
-                sqlCmdForDebug = sqlCmdForDebug + "  取到的采购记录新单号：" + jdInnerOrderId;
+                OperationRecord = OperationRecord + "  取到的采购记录新单号：" + jdInnerOrderId;
             }
             catch (Exception exp)
             {
@@ -65,7 +65,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JR",ref jdInnerOrderId, ref jdOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货记录新单号：" + jdOrderId,"");
-                sqlCmdForDebug = sqlCmdForDebug + "  取到的收货记录新单号：" + jdInnerOrderId;
+                OperationRecord = OperationRecord + "  取到的收货记录新单号：" + jdInnerOrderId;
             }
             catch (Exception exp)
             {

@@ -20,7 +20,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 this.getNewBillNoNo(ref jOrder, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的新单号：" + jOrder["CJOrderId"], "");
-                this.mainMemo += "  取到的新单号：" + jOrder["CJOrderId"];
+                this.OperationRecord += "  取到的新单号：" + jOrder["CJOrderId"];
             }
             catch (Exception e)
             {

@@ -19,7 +19,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo(ref jOrder, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的新单号：" + jOrder["CJOrderId"],"");
-                add_msg += "  取到的新单号：" + jOrder["CJOrderId"];
+                OperationRecord += "  取到的新单号：" + jOrder["CJOrderId"];
             }
             catch (Exception ex)
             {

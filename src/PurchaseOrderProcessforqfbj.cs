@@ -5,8 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 
 using Newtonsoft.Json.Linq;
-using AsLibrary;
-using StoreManager.CommAPI;
 
 namespace StoreManager.PurchaseOrderProcess
 {

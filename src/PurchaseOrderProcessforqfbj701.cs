@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using StoreManager.Order;
-using StoreManager.NetFramework.Utile;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 

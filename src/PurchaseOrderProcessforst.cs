@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using StoreManager.util;
-using StoreManager.业务处理;
 
 namespace StoreManager.PurchaseOrderProcess
 {

@@ -4,11 +4,8 @@ using System.Data;
 using System.Linq;
 using System.Data.OleDb;
 using Newtonsoft.Json.Linq;
-using System.Data.SqlServerCe;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using StoreManager.业务处理;
-using StoreManager.util;
 using System.Net.Sockets;
 
 namespace StoreManager.PurchaseOrderProcess

@@ -28,7 +28,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                 pchTransSheetId = getNewSheetIdByProcedureForYiChuang("REC", sqlCmd, jOrder, debugLog);
                     debugLog.displayLog("取到的验收入库单号：" + pchTransSheetId, "");
-                    warningMessageToDebugAneLog = warningMessageToDebugAneLog + "  取到的验收入库单号：" +     pchTransSheetId  ;
+                    OperationRecord = OperationRecord + "  取到的验收入库单号：" +     pchTransSheetId  ;
                 }
                 catch (Exception exc)
                 {
@@ -38,7 +38,7 @@ namespace StoreManager.PurchaseOrderProcess
                  
             if (pchTransSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + warningMessageToDebugAneLog);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + OperationRecord);
             }
             jOrder["RECSheetId"] = pchTransSheetId;
 
@@ -85,7 +85,7 @@ namespace StoreManager.PurchaseOrderProcess
                 pchPlanSheetId = getNewSheetIdByProcedureForYiChuang("GGS", cmdSql, requstObj, debugLog);
 
                     debugLog.displayLog("取到的首营入库单号：" + pchPlanSheetId, "");
-                    warningMessageToDebugAneLog = warningMessageToDebugAneLog + "  取到的首营入库单号：" + pchPlanSheetId;
+                    OperationRecord = OperationRecord + "  取到的首营入库单号：" + pchPlanSheetId;
                 }
                 catch (Exception exc)
                 {
@@ -101,7 +101,7 @@ namespace StoreManager.PurchaseOrderProcess
                 }
             if (pchPlanSheetId.Equals(""))
             {
-                throw new Exception("取首营单号出现异常,首营单号为空," + warningMessageToDebugAneLog);
+                throw new Exception("取首营单号出现异常,首营单号为空," + OperationRecord);
             }
             requstObj["data"]["GoodsNo"] = pchPlanSheetId;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using System.Windows.Forms;
 using System.Data;
-using UtilTools;
 using MySql.Data.MySqlClient;
 
 namespace StoreManager.PurchaseOrderProcess

@@ -96,7 +96,7 @@ namespace StoreManager.PurchaseOrderProcess
 
                 smbid1 = getNewSmpId(sqlCmd);
                 debugLog.displayLog("取到的收货单号：" + this.pchPlanSheetId);
-                this.logString += "  取到的收货单号：" + this.pchTransSheetId;
+                this.OperationRecord += "  取到的收货单号：" + this.pchTransSheetId;
 
             }
             catch (Exception ex)
@@ -106,7 +106,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (this.pchShtSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.logString);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.OperationRecord);
             }
             jOrder["billnumber1"] = this.pchShtSheetId;
             this.pchShtSheetId = getNewSheetIdByProcedureForYaoYiTongNew("22", sqlCmd, debugLog);
@@ -317,7 +317,7 @@ namespace StoreManager.PurchaseOrderProcess
                 this.pchPlanSheetId = getNewSheetIdByProcedureForYaoYiTongNew("511", sqlCmd, debugLog);
 
                 debugLog.displayLog("取到的收货单号：" + this.pchPlanSheetId);
-                this.logString += "  取到的收货单号：" + this.pchTransSheetId;
+                this.OperationRecord += "  取到的收货单号：" + this.pchTransSheetId;
 
             }
             catch (Exception ex)
@@ -327,7 +327,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (this.pchPlanSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.logString);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.OperationRecord);
             }
             jOrder["gspBillNumber1"] = this.pchPlanSheetId;
 
@@ -528,7 +528,7 @@ namespace StoreManager.PurchaseOrderProcess
                 this.pchOrdTmpSheetId = getNewSheetIdByProcedureForYaoYiTongNew("20", sqlCmd, debugLog);
 
                 debugLog.displayLog("取到的收货单号：" + this.pchOrdTmpSheetId);
-                this.logString += "  取到的收货单号：" + this.pchOrdTmpSheetId;
+                this.OperationRecord += "  取到的收货单号：" + this.pchOrdTmpSheetId;
 
             }
             catch (Exception ex)
@@ -538,7 +538,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (this.pchOrdTmpSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.logString);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + this.OperationRecord);
             }
             jOrder["billnumber3"] = this.pchOrdTmpSheetId;
 

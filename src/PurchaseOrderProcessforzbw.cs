@@ -30,7 +30,7 @@ namespace StoreManager.PurchaseOrderProcess
                 getNewBillNoNo("JJ", ref jjInnerOrderId, ref jjOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的计划新单号：" + jjOrderId, "");
                 debugLog.displayLog("取到的计划新开单号：" + jjInnerOrderId, "");
-                assistMessage += "  取到的计划新单号：" + jjOrderId;
+                OperationRecord += "  取到的计划新单号：" + jjOrderId;
             }
             catch (Exception e)
             {
@@ -53,7 +53,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JD", ref jdInnerOrderId, ref jdOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的采购记录新单号：" + jdInnerOrderId, "");
-                assistMessage += "  取到的采购记录新单号：" + jdInnerOrderId;
+                OperationRecord += "  取到的采购记录新单号：" + jdInnerOrderId;
             }
             catch (Exception e)
             {
@@ -77,7 +77,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JR", ref jrInnerOrderId, ref jrOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货单新单号：" + jrInnerOrderId, "");
-                assistMessage += "  取到的收货单新单号：" + jrInnerOrderId;
+                OperationRecord += "  取到的收货单新单号：" + jrInnerOrderId;
             }
             catch (Exception e)
             {

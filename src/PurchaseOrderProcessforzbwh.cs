@@ -25,7 +25,7 @@ namespace StoreManager.PurchaseOrderProcess
                 getNewBillNoNo("PI", ref pchShtSheetDateId, ref pchShtSheetId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的进货新单号：" + pchShtSheetId, "");
                 debugLog.displayLog("取到的进货新开单号：" + pchShtSheetDateId, "");
-                assistMessage += "  取到的进货新单号：" + pchShtSheetId;
+                OperationRecord += "  取到的进货新单号：" + pchShtSheetId;
             }
             catch (Exception e)
             {

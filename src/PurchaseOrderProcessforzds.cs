@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using System.Data;
 using System.Management;
 using System.Security.Cryptography;
-using StoreManager.Common;
 
 namespace StoreManager.PurchaseOrderProcess
 {

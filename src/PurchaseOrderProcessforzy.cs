@@ -1,5 +1,4 @@
 using System;
-using Common.Logging;
 using Newtonsoft.Json.Linq;
 using System.Data;
 

@@ -44,6 +44,10 @@ namespace StoreManager
         /// 记录采购业务日期
         /// </summary>
         protected string av = "";
+        /// <summary>
+        /// 当前订单的处理记录
+        /// </summary>
+        protected string OperationRecord = "";
 
         /// <summary>
         /// InitInstockList (人工审方)

@@ -1,0 +1,15 @@
+namespace StoreManager.Tests
+{
+    /// <summary>
+    /// Points Global at the ERP database of sysconfig.json (stubs/erp/schema.sql on MariaDB), as MainNew does on load.
+    /// </summary>
+    static class ErpDatabase
+    {
+        public static void Use()
+        {
+            Global.setSqlConnString((string)SysConfigManager.Instance.SysConfigData["sqlConnString"]);
+            Global.setDomain((string)SysConfigManager.Instance.SysConfigData["domain"]);
+            Global.setDrugStoreID((int)SysConfigManager.Instance.SysConfigData["drugStoreId"]);
+        }
+    }
+}
