@@ -1,3 +1,5 @@
+using System.Data;
+
 namespace StoreManager.Tests
 {
     /// <summary>
@@ -10,6 +12,12 @@ namespace StoreManager.Tests
             Global.setSqlConnString((string)SysConfigManager.Instance.SysConfigData["sqlConnString"]);
             Global.setDomain((string)SysConfigManager.Instance.SysConfigData["domain"]);
             Global.setDrugStoreID((int)SysConfigManager.Instance.SysConfigData["drugStoreId"]);
+        }
+
+        public static string Scalar(string sql)
+        {
+            DataTable table = SqlProcessor.readDataSetDataFromDB(sql).Tables[0];
+            return table.Rows.Count == 0 ? null : table.Rows[0][0].ToString();
         }
     }
 }

@@ -24,6 +24,7 @@ namespace StoreManager.Tests
             });
             Global.setDomain("127.0.0.1:18081");
             Global.setDrugStoreID(1001);
+            SysConfigRequest.Instance.PackUrl = "http://127.0.0.1/old.zip";
             bool succeeded = false;
 
             SysConfigRequest.Instance.RequestSysConfig(() => succeeded = true, error => Assert.True(false, error));
@@ -35,7 +36,7 @@ namespace StoreManager.Tests
             Assert.Equal("9.1.0.0", SysConfigRequest.Instance.NewVersion);
             Assert.Equal(2, SysConfigRequest.Instance.IsForceUpdateNew);
             Assert.Equal("SELECT 1", SysConfigRequest.Instance.SqlStrForNewDrugCode);
-            Assert.Equal("", SysConfigRequest.Instance.PackUrl);
+            Assert.Equal("http://127.0.0.1/old.zip", SysConfigRequest.Instance.PackUrl);
         }
 
         [Fact]

@@ -13,6 +13,9 @@ namespace StoreManager
 
         private TextBox txtLog;
 
+        //与后台的连接 由SocketProcessor设置
+        public SocketProcessor Socket { get; set; }
+
         public Log(TextBox txtLog)
         {
             this.txtLog = txtLog;
@@ -50,7 +53,19 @@ namespace StoreManager
         /// <param name="json">发送的json文本</param>
         public void SendData(string json)
         {
-            displayLog("未连接后台 数据未发送：" + json, "[异常]");
+            try
+            {
+                if (Socket == null)
+                {
+                    throw new IOException("未连接后台");
+                }
+                Socket.SendData(json);
+                displayLog("已回复后台：" + json, "");
+            }
+            catch (Exception ex)
+            {
+                displayLog("数据未发送 " + ex.Message + "：" + json, "[异常]");
+            }
         }
 
         /// <summary>

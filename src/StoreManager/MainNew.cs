@@ -49,6 +49,9 @@ namespace StoreManager
             {
                 DebugLog.displayLog("获取getsysconfig配置参数失败：" + error, "[异常]");
             });
+
+            //与后台的连接
+            new SocketProcessor(DebugLog, null).Start();
         }
     }
 }

@@ -47,7 +47,7 @@ namespace StoreManager
         /// <summary>
         /// 当前订单的处理记录
         /// </summary>
-        protected string OperationRecord = "";
+        protected internal string OperationRecord = "";
 
         /// <summary>
         /// InitInstockList (人工审方)
@@ -838,7 +838,8 @@ namespace StoreManager
                     case "mysql":
                         connectionParam = "server={0};port={1};database={2};user id={3}; password={4};CharSet=utf8; ";
                         object[] testObj = { (string.IsNullOrEmpty(getDefaultDBParam()["host"].ToString()) ? "127.0.0.1" : getDefaultDBParam()["host"].ToString().Split(',')[0]),
-                                 getDefaultDBParam()["host"].ToString().Contains(",") ? "3306" : getDefaultDBParam()["port"].ToString().Split(',')[1],
+                                 getDefaultDBParam()["host"].ToString().Contains(",") ? getDefaultDBParam()["host"].ToString().Split(',')[1] : "3306",
+                                 "information_schema",
                                  string.IsNullOrEmpty(getDefaultDBParam()["user"].ToString()) ? "mysql" : getDefaultDBParam()["user"].ToString(),
                                  string.IsNullOrEmpty(getDefaultDBParam()["pw"].ToString()) ? "" : getDefaultDBParam()["pw"].ToString() };
 
