@@ -32,8 +32,11 @@ namespace StoreManager.Tests
                 }
             });
             ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            ui.Join();
+            using (new UpdaterStandIn())
+            {
+                ui.Start();
+                ui.Join();
+            }
 
             Assert.Null(error);
             Assert.Contains("已读取本地配置", logText);

@@ -50,8 +50,33 @@ namespace StoreManager
                 DebugLog.displayLog("获取getsysconfig配置参数失败：" + error, "[异常]");
             });
 
+            //桌面快捷方式及开机自启动
+            ShortCutManager shortCutManager = new ShortCutManager(DebugLog);
+            try
+            {
+                shortCutManager.CreateDesktopQuick();
+                DebugLog.displayLog("已检查桌面快捷方式", "[信息]");
+            }
+            catch (Exception ex)
+            {
+                DebugLog.displayLog("创建桌面快捷方式失败：" + ex.Message, "[异常]");
+            }
+            bool isAutoStart = (bool?)sysConfig["autoStart"] ?? true;
+            try
+            {
+                shortCutManager.SetAutoStart(isAutoStart);
+                DebugLog.displayLog("已设置开机自启动：" + isAutoStart, "[信息]");
+            }
+            catch (Exception ex)
+            {
+                DebugLog.displayLog("设置开机自启动失败：" + ex.Message, "[异常]");
+            }
+
+            //升级检查 强制升级时也使用
+            Update update = new Update(Global.CurrentVersion);
+
             //与后台的连接
-            new SocketProcessor(DebugLog, null).Start();
+            new SocketProcessor(DebugLog, update).Start();
         }
     }
 }
