@@ -43,7 +43,7 @@ namespace StoreManager
             }
             catch (Exception)
             {
-                //窗体已关闭 只写文件
+                //无窗体或窗体已关闭时只写文件
             }
         }
 
