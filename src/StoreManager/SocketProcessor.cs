@@ -57,7 +57,7 @@ namespace StoreManager
             if ((sqlType == "mysql" || sqlType == "sqlserver") && !connBuilder.ContainsKey("database") && !connBuilder.ContainsKey("initial catalog"))
             {
                 string dbName = orderProcess.getOfficialDbName();
-                debugLog.displayLog("连接字符串未指定数据库 查找到正式使用的数据库：" + dbName, "[信息]");
+                debugLog.displayLog("连接字符串未指定数据库 查找正式使用的数据库结果：" + (dbName == "" ? "未找到" : dbName), "[信息]");
                 if (!string.IsNullOrEmpty(dbName))
                 {
                     connBuilder["database"] = dbName;
