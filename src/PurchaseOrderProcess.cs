@@ -71,6 +71,10 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
             }
+            if (oldBillNo.Equals(""))
+            {
+                oldBillNo = "YD" + DateTime.Now.ToString("yyMMdd") + "0000";
+            }
             string strPiFix = oldBillNo.Substring(0, 2);
             string strDateTime = oldBillNo.Substring(2, oldBillNo.Length - 2-4);
             string strNo = oldBillNo.Substring(oldBillNo.Length - 4, 4);
@@ -332,7 +336,7 @@ namespace StoreManager.PurchaseOrderProcess
                             {
                                 if (qsDBName[i].ToString().Contains("lx"))
                                 {
-                                    qsDBName.Remove(i);
+                                    qsDBName.RemoveAt(i--);
                                 }
                             }
                             if (qsDBName.Count == 1)
@@ -454,8 +458,8 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     System.Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     System.Console.WriteLine("  Message: {0}", ex2.Message);
-                    debugLog.displayLog(ex.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
                 result = false;
                 throw new Exception(ex.Message);
@@ -521,7 +525,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (sqlForSql.Contains(";"))
                     {
-                        string[] sqls = sqlForSql.Split(';');
+                        string[] sqls = sqlForSql.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         recordNumber = 0;
                         for (int j = 0; j < sqls.Length; j++)
                         {
@@ -567,7 +571,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (sqlDetailForSql.Contains(";"))
                         {
-                            string[] sqls = sqlDetailForSql.Split(';');
+                            string[] sqls = sqlDetailForSql.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                             retRowUpdate = 0;
                             for (int j = 0; j < sqls.Length; j++)
                             {
@@ -607,7 +611,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (sqlDetailUpdateForSql.Contains(";"))
                         {
-                            string[] sqls = sqlDetailUpdateForSql.Split(';');
+                            string[] sqls = sqlDetailUpdateForSql.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                             recordNumber = 0;
                             for (int j = 0; j < sqls.Length; j++)
                             {
@@ -649,7 +653,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (sqlUpdateForSql.Contains(";"))
                     {
-                        string[] sqls = sqlUpdateForSql.Split(';');
+                        string[] sqls = sqlUpdateForSql.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         recordNumber = 0;
                         for (int j = 0; j < sqls.Length; j++)
                         {
@@ -775,7 +779,7 @@ namespace StoreManager.PurchaseOrderProcess
                             {
                                 if (qsDBName[i].ToString().Contains("lx"))
                                 {
-                                    qsDBName.Remove(i);
+                                    qsDBName.RemoveAt(i--);
                                 }
                             }
                             if (qsDBName.Count == 1)

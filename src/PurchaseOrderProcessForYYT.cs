@@ -903,8 +903,8 @@ namespace StoreManager.PurchaseOrderProcess
                     // a closed connection.
                     System.Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     System.Console.WriteLine("  Message: {0}", ex2.Message);
-                    debugLog.displayLog(ex.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
 
                 throw new Exception(ex.Message);

@@ -753,8 +753,8 @@ namespace StoreManager.PurchaseOrderProcess
                     Console.WriteLine("Rollback Exception Type: {0}", subEx.GetType());
                     Console.WriteLine("  Message: {0}", subEx.Message);
 
-                    debugLog.displayLog(ex.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(subEx.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + subEx.Message, "proCreatDrugInfo");
                 }
                 result = false;
                 throw new Exception(ex.Message);

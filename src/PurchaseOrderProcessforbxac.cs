@@ -267,7 +267,7 @@ namespace StoreManager.PurchaseOrderProcess
                         {
                             strOrderCost = "0";
                         }
-                        totalCost = totalCost + decimal.Parse(strOrderCost);
+                        totalCost = totalCost + decimal.Parse(strOrderCost) * decimal.Parse(tempDetailJObject["qty"].ToString());
 
                         tempStrForPchShtSqlDetail = JsonProcess.replaceStr(tempStrForPchShtSqlDetail, jOrder, tempDetailJObject, "采购管理 明细插入");
                         debugLog.displayLog(tempStrForPchShtSqlDetail, "");        
@@ -310,7 +310,7 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
                 //增加其他单据的插入
-                if (sheetIdDb.Contains("0001"))
+                if (sheetIdDb.EndsWith("0001"))
                 {
                     if (!strSqlForPchShtDynamic.Equals(""))
                     {

@@ -277,16 +277,21 @@ namespace StoreManager.PurchaseOrderProcess
                         string DruginsSql = SysConfigRequest.Instance.SqlStrForInsertPchRejectedDetail;
                         if (string.IsNullOrWhiteSpace(DruginsSql))
                         {
-                            DruginsSql = "select xsdj1 from  yaoid where yaoid = VAL_drugCode";
+                            DruginsSql = "select xsdj1 from  yaoid where yaoid = @drugCode";
                         }
                         string strSqldrugPrice = JsonProcess.replaceStr(DruginsSql, jOrder, price, "获取药品价格");
 
+                        IDbDataParameter drugCodeParameter = sqlCmd.CreateParameter();
+                        drugCodeParameter.ParameterName = "@drugCode";
+                        drugCodeParameter.Value = drugCode;
+                        sqlCmd.Parameters.Add(drugCodeParameter);
                         string bigPriceStr = GetResultStrinFormSQL(strSqldrugPrice, sqlCmd);
+                        sqlCmd.Parameters.Clear();
                         if (string.IsNullOrEmpty(bigPriceStr))
                         {
                             bigPriceStr = "0";
                         }
-                        xsjetotal += decimal.Parse(bigPriceStr);  
+                        xsjetotal += decimal.Parse(bigPriceStr) * decimal.Parse(price["qty"].ToString());
                         strSql_pchShtDetail_real = JsonProcess.replaceStr(strSql_pchShtDetail_real, jOrder, price, "采购管理 明细插入");
                         debugLog.displayLog(strSql_pchShtDetail_real,"");
                         sqlCmd.CommandText = strSql_pchShtDetail_real;
@@ -325,7 +330,7 @@ namespace StoreManager.PurchaseOrderProcess
                         throw exp;
                     }
                 }
-                if (recordBillNostr.Contains("0001"))
+                if (recordBillNostr.EndsWith("0001"))
                 {
                     if (!strSql_pchShtOtherItem.Equals(""))
                     {

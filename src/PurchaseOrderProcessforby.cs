@@ -154,7 +154,7 @@ namespace StoreManager.PurchaseOrderProcess
                 sql = JsonProcess.replaceStr(sql, data, null, "药品编码查询");
                 if (String.IsNullOrEmpty(sql))
                 {
-                    sql = "SELECT *  FROM  t_item_info WHERE  tm = 'VAL_barCode' AND gg='VAL_pack'";
+                    sql = JsonProcess.replaceStr("SELECT *  FROM  t_item_info WHERE  tm = 'VAL_barCode' AND gg='VAL_pack'", data, null, "药品编码查询");
                 }
                 debugLog.displayLog("药品首营查重sql语句" + sql, "");
                 if (!string.IsNullOrEmpty(GetResultStrinFormSQL(sql)))

@@ -43,7 +43,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 return SysConfigRequest.Instance.SqlStrForUpdatePchRejectedDetail;
             }
-            return "SELECT  'SPH'+ CASE WHEN COUNT(*)=0 THEN '00000001' ELSE RIGHT('00000000'+CONVERT(VARCHAR,recnum+1),8) END  FROM  maxbh WHERE biaoshi = 'SPH' GROUP BY recnum";
+            return "SELECT  'SPH'+ CASE WHEN COUNT(*)=0 THEN '00000001' ELSE RIGHT('00000000'+CONVERT(VARCHAR,MAX(recnum)+1),8) END  FROM  maxbh WHERE biaoshi = 'SPH'";
         }
 
         protected override string GetSqlforNewDrugCode()
@@ -186,36 +186,44 @@ namespace StoreManager.PurchaseOrderProcess
             IDbConnection sqlConn = null;
             IDbCommand sqlCmd = null;
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
-            foreach(JObject jsort in (JArray)jData["sorts"])
+            try
             {
-                if(jsort["sortListId"].ToString().Trim() == "1")
+                foreach(JObject jsort in (JArray)jData["sorts"])
                 {
-                    jData["JX"] = jsort["sortName"].ToString();
-                }
-                else if (jsort["sortListId"].ToString().Trim() == "2")
-                {
-                    jData["LB"] = jsort["sortId"].ToString();
-                }
-                else if (jsort["sortListId"].ToString().Trim() == "3")
-                {
-                    jData["businessscope"] = jsort["sortName"].ToString();
-                }
-                else if (jsort["sortListId"].ToString().Trim() == "4")
-                {
-                    jData["chflx"] = jsort["sortName"].ToString();
+                    if(jsort["sortListId"].ToString().Trim() == "1")
+                    {
+                        jData["JX"] = jsort["sortName"].ToString();
+                    }
+                    else if (jsort["sortListId"].ToString().Trim() == "2")
+                    {
+                        jData["LB"] = jsort["sortId"].ToString();
+                    }
+                    else if (jsort["sortListId"].ToString().Trim() == "3")
+                    {
+                        jData["businessscope"] = jsort["sortName"].ToString();
+                    }
+                    else if (jsort["sortListId"].ToString().Trim() == "4")
+                    {
+                        jData["chflx"] = jsort["sortName"].ToString();
+                    }
+
                 }
 
+                string NewSpid = GetResultStrinFormSQL(GetSqlforNewSpid(), sqlCmd);
+                jData["spid"] = NewSpid;
+
+                //生成新的药品编码  
+                string lbValue = jData["LB"] == null ? "" : jData["LB"].ToString();
+                string LBStr=string.Format(GetSqlforNewDrugCode(), lbValue.Replace("'", "''"));
+
+                string NewDrugCode = GetResultStrinFormSQL(LBStr, sqlCmd);
+                jData["drugCode"] = NewDrugCode;
             }
-
-            string NewSpid = GetResultStrinFormSQL(GetSqlforNewSpid(), sqlCmd);
-            jData["spid"] = NewSpid;
-
-            //生成新的药品编码  
-            string lbValue = jData["LB"] == null ? "" : jData["LB"].ToString();
-            string LBStr=string.Format(GetSqlforNewDrugCode(), lbValue.Replace("'", "''"));
-
-            string NewDrugCode = GetResultStrinFormSQL(LBStr, sqlCmd);
-            jData["drugCode"] = NewDrugCode;
+            catch
+            {
+                sqlConn.Close();
+                throw;
+            }
 
             IDbTransaction isTransaction = sqlConn.BeginTransaction();
             sqlCmd.Transaction = isTransaction;
@@ -263,8 +271,8 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     Console.WriteLine("  Message: {0}", ex2.Message);
-                    debugLog.displayLog(ex.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
                 retBool = false;
                 throw new Exception(ex.Message);

@@ -95,10 +95,9 @@ namespace StoreManager.PurchaseOrderProcess
         {
             String s = SysConfigRequest.Instance.SqlStrForInsertPchShtOrder;
             if (String.IsNullOrWhiteSpace(s))
-                s= "SELECT  'SPH'+ CASE WHEN COUNT(*)=0 THEN '00000001' ELSE RIGHT('00000000'+CONVERT(VARCHAR,recnum+1),8) END  " +
+                s= "SELECT  'SPH'+ CASE WHEN COUNT(*)=0 THEN '00000001' ELSE RIGHT('00000000'+CONVERT(VARCHAR,MAX(recnum)+1),8) END  " +
                     "FROM  maxbh " +
-                    "WHERE biaoshi = 'SPH' " +
-                    "GROUP BY recnum";
+                    "WHERE biaoshi = 'SPH'";
             return s;
         }
     }

@@ -56,7 +56,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (isqlstr.Contains(";"))
                     {
-                        string[] sArray = isqlstr.Split(';');
+                        string[] sArray = isqlstr.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         iOrderFullExCnt = 0;
                         for (int i = 0; i < sArray.Length; i++)
                         {
@@ -101,7 +101,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (isqlstrfordetails.Contains(";"))
                         {
-                            string[] sArray = isqlstrfordetails.Split(';');
+                            string[] sArray = isqlstrfordetails.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                             dOrderFullExCnt = 0;
                             for (int i = 0; i < sArray.Length; i++)
                             {
@@ -140,7 +140,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (usqlstrfordetails.Contains(";"))
                         {
-                            string[] sArray = usqlstrfordetails.Split(';');
+                            string[] sArray = usqlstrfordetails.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                             iOrderFullExCnt = 0;
                             for (int i = 0; i < sArray.Length; i++)
                             {
@@ -184,7 +184,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (usqlstr.Contains(";"))
                     {
-                        string[] sArray = usqlstr.Split(';');
+                        string[] sArray = usqlstr.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         iOrderFullExCnt = 0;
                         for (int i = 0; i < sArray.Length; i++)
                         {

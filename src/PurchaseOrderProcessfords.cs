@@ -227,6 +227,10 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
             }
+            if (maxOrderId.Equals(""))
+            {
+                maxOrderId = "YD" + DateTime.Now.ToString("yyMMdd") + "0000";
+            }
             string preString = maxOrderId.Substring(0, 2);
             string dateString = maxOrderId.Substring(2, maxOrderId.Length - 6);
             string nextString = maxOrderId.Substring(maxOrderId.Length - 4, 4);

@@ -288,11 +288,19 @@ namespace StoreManager.PurchaseOrderProcess
             IDbCommand sqlCmd = null;
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
 
-            string sqlStrForCreateDrugInfo = GetNewDrugCode(debugLog);
-
-            if (jObj["drugCode"].ToString().Equals(""))
+            try
             {
-                jObj["drugCode"] = sqlStrForCreateDrugInfo;
+                string sqlStrForCreateDrugInfo = GetNewDrugCode(debugLog);
+
+                if (jObj["drugCode"].ToString().Equals(""))
+                {
+                    jObj["drugCode"] = sqlStrForCreateDrugInfo;
+                }
+            }
+            catch
+            {
+                sqlConn.Close();
+                throw;
             }
 
             IDbTransaction trans = sqlConn.BeginTransaction();
@@ -340,8 +348,8 @@ namespace StoreManager.PurchaseOrderProcess
                     Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     Console.WriteLine("  Message: {0}", ex2.Message);
 
-                    debugLog.displayLog(e.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
 
                 result = false;

@@ -87,9 +87,11 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 throw new Exception("运行sql获取值出错,错误为:" + ex.Message + ",运行的sql为: " + sql);
             }
-            
-            if (conn != null)
-                conn.Close();
+            finally
+            {
+                if (conn != null)
+                    conn.Close();
+            }
             return result;
         }
         public override int proOrderInsertForPchPlan(IDbConnection sqlConn, IDbCommand sqlCmd, JObject jOrder, Log debugLog)

@@ -289,116 +289,124 @@ namespace StoreManager.PurchaseOrderProcess
             IDbConnection mySqlCon = null;
             IDbCommand mySqlCmd = null;
             SqlProcessor.getSqlConForOrderSync(ref mySqlCon, ref mySqlCmd);
-            #region 药品分类系统
-            foreach (JObject childJo in (JArray)parObj["sorts"])
+            try
             {
-                //替换分类处理逻辑  20150416
-                if (childJo["sortListId"].ToString().Trim() == "1")
+                #region 药品分类系统
+                foreach (JObject childJo in (JArray)parObj["sorts"])
                 {
-                    parObj["LB"] = childJo["sortId"].ToString();
+                    //替换分类处理逻辑  20150416
+                    if (childJo["sortListId"].ToString().Trim() == "1")
+                    {
+                        parObj["LB"] = childJo["sortId"].ToString();
+                        string sqlTypeIdForMinType = GetTypeId(parObj["LB"].ToString());
+                        string typeIdForMintype = GetResultStrinFormSQL(sqlTypeIdForMinType, mySqlCmd);
+                        parObj["FenLeiId"] = typeIdForMintype;
+                        parObj["LBId"] = typeIdForMintype;
+                        parObj["rowindex"] = GetResultStrinFormSQL(GetRowIndex(parObj["LB"].ToString()), mySqlCmd);
+
+                    }
+                    else if (childJo["sortListId"].ToString().Trim() == "2")
+                    {
+                        parObj["JX"] = childJo["sortName"].ToString();
+                    }
+                    else if (childJo["sortListId"].ToString().Trim() == "3")
+                    {
+                        parObj["GSP"] = childJo["sortId"].ToString();
+                    }
+                    else if (childJo["sortListId"].ToString().Trim() == "4")
+                    {
+                        parObj["yxq"] = childJo["sortName"].ToString();
+                    }
+
+                }
+                #endregion 
+
+                #region 根据药品分类系统里边编码 得到本地药品分类表里边编码关系
+                if (parObj["sorts"] != null && parObj["sorts"] is JArray)
+                {
+                    JArray jarySorts = parObj["sorts"] as JArray;
+                    int y = 0;
+                    int l = jarySorts.Count;
+                    for (; y < l; y++)
+                    {
+                        if (jarySorts[y] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}]为空", y));
+                        }
+                        if (jarySorts[y]["sortListId"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortListId]为空", y));
+                        }
+                        if (jarySorts[y]["sortId"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortId]为空", y));
+                        }
+                        if (jarySorts[y]["sortName"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortName]为空", y));
+                        }
+                        parObj["sortId_" + parObj["sorts"][y]["sortListId"]] = parObj["sorts"][y]["sortId"].ToString();
+                        parObj["sortName_" + parObj["sorts"][y]["sortListId"]] = parObj["sorts"][y]["sortName"].ToString();
+                    }
+                }
+
+                if (parObj["LB"] == null)
+                {
+                    parObj["LB"] = "00000";
                     string sqlTypeIdForMinType = GetTypeId(parObj["LB"].ToString());
                     string typeIdForMintype = GetResultStrinFormSQL(sqlTypeIdForMinType, mySqlCmd);
                     parObj["FenLeiId"] = typeIdForMintype;
                     parObj["LBId"] = typeIdForMintype;
                     parObj["rowindex"] = GetResultStrinFormSQL(GetRowIndex(parObj["LB"].ToString()), mySqlCmd);
+                }
+                #endregion
+
+                // 取ID
+                String sqlStrId = GetSqlforNewDrugCode(parObj);
+
+                String maxId = GetResultStrinFormSQL(sqlStrId, mySqlCmd);
+                parObj["drugCode"] = maxId;
+                debugLog.displayLog(maxId, "");
+
+                // 取Rec
+                parObj["Rec"] = GetResultStrinFormSQL(GetRecId(), mySqlCmd);
+                //药品首营 查重检查
+                try
+                { 
+
+                    string sqlDrugCodeCheck = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
+
+                    sqlDrugCodeCheck = JsonProcess.replaceStr(sqlDrugCodeCheck, parObj, null, "药品编码查询");
+                    debugLog.displayLog("药品首营查重sql语句" + sqlDrugCodeCheck, "");
+                    if (!string.IsNullOrEmpty(GetResultStrinFormSQL(sqlDrugCodeCheck)))
+                    {
+                        debugLog.displayLog("查询药品编码是否存在 返回信息是：" + parObj["drugCode"].ToString() + "编码已存在", "[异常]");
+                        SqlProcessor.uploadStoreErrorLog("创建药品首营资料失败 返回系统已存在drugCode： " + parObj["drugCode"].ToString(), "proCreatDrugInfo");
+
+                        throw new Exception("查询药品编码是否存在");
+                    }
+                    debugLog.displayLog("药品首营查重通过,没有该重复编码", "[成功]");
+                }
+                catch (Exception e)
+                {
+                    debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "[异常]");
+                    SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
+                    throw new Exception("查询药品编码出现异常：" + e.Message);
+
 
                 }
-                else if (childJo["sortListId"].ToString().Trim() == "2")
-                {
-                    parObj["JX"] = childJo["sortName"].ToString();
-                }
-                else if (childJo["sortListId"].ToString().Trim() == "3")
-                {
-                    parObj["GSP"] = childJo["sortId"].ToString();
-                }
-                else if (childJo["sortListId"].ToString().Trim() == "4")
-                {
-                    parObj["yxq"] = childJo["sortName"].ToString();
-                }
 
+                //创建药品资料
+                #region 创建药品资料
+
+
+                //加入事务处理
             }
-            #endregion 
-
-            #region 根据药品分类系统里边编码 得到本地药品分类表里边编码关系
-            if (parObj["sorts"] != null && parObj["sorts"] is JArray)
+            catch
             {
-                JArray jarySorts = parObj["sorts"] as JArray;
-                int y = 0;
-                int l = jarySorts.Count;
-                for (; y < l; y++)
-                {
-                    if (jarySorts[y] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}]为空", y));
-                    }
-                    if (jarySorts[y]["sortListId"] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}][sortListId]为空", y));
-                    }
-                    if (jarySorts[y]["sortId"] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}][sortId]为空", y));
-                    }
-                    if (jarySorts[y]["sortName"] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}][sortName]为空", y));
-                    }
-                    parObj["sortId_" + parObj["sorts"][y]["sortListId"]] = parObj["sorts"][y]["sortId"].ToString();
-                    parObj["sortName_" + parObj["sorts"][y]["sortListId"]] = parObj["sorts"][y]["sortName"].ToString();
-                }
+                mySqlCon.Close();
+                throw;
             }
-
-            if (parObj["LB"] == null)
-            {
-                parObj["LB"] = "00000";
-                string sqlTypeIdForMinType = GetTypeId(parObj["LB"].ToString());
-                string typeIdForMintype = GetResultStrinFormSQL(sqlTypeIdForMinType, mySqlCmd);
-                parObj["FenLeiId"] = typeIdForMintype;
-                parObj["LBId"] = typeIdForMintype;
-                parObj["rowindex"] = GetResultStrinFormSQL(GetRowIndex(parObj["LB"].ToString()), mySqlCmd);
-            }
-            #endregion
-
-            // 取ID
-            String sqlStrId = GetSqlforNewDrugCode(parObj);
-
-            String maxId = GetResultStrinFormSQL(sqlStrId, mySqlCmd);
-            parObj["drugCode"] = maxId;
-            debugLog.displayLog(maxId, "");
-
-            // 取Rec
-            parObj["Rec"] = GetResultStrinFormSQL(GetRecId(), mySqlCmd);
-            //药品首营 查重检查
-            try
-            { 
-
-                string sqlDrugCodeCheck = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
-
-                sqlDrugCodeCheck = JsonProcess.replaceStr(sqlDrugCodeCheck, parObj, null, "药品编码查询");
-                debugLog.displayLog("药品首营查重sql语句" + sqlDrugCodeCheck, "");
-                if (!string.IsNullOrEmpty(GetResultStrinFormSQL(sqlDrugCodeCheck)))
-                {
-                    debugLog.displayLog("查询药品编码是否存在 返回信息是：" + parObj["drugCode"].ToString() + "编码已存在", "[异常]");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料失败 返回系统已存在drugCode： " + parObj["drugCode"].ToString(), "proCreatDrugInfo");
-
-                    throw new Exception("查询药品编码是否存在");
-                }
-                debugLog.displayLog("药品首营查重通过,没有该重复编码", "[成功]");
-            }
-            catch (Exception e)
-            {
-                debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "[异常]");
-                SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
-                throw new Exception("查询药品编码出现异常：" + e.Message);
-
-
-            }
-
-            //创建药品资料
-            #region 创建药品资料
-
-
-            //加入事务处理
             IDbTransaction tran = mySqlCon.BeginTransaction();
             mySqlCmd.Transaction = tran;
 
@@ -497,8 +505,8 @@ namespace StoreManager.PurchaseOrderProcess
                     Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     Console.WriteLine("  Message: {0}", ex2.Message);
 
-                    debugLog.displayLog(e.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
                 rtValue = false;
                 throw new Exception(e.Message);
@@ -563,8 +571,14 @@ namespace StoreManager.PurchaseOrderProcess
                     string sqlforCurNo = " UPDATE  dbo.MODETYPE SET  CurNo= RIGHT('" + isHaveMaxSheetId + "',10) +1   WHERE   HeadDefault ='JH'";
                     SqlProcessor.getSqlConForOrderSync(ref mySqlCon, ref mySqlCmd);
                     mySqlCmd.CommandText = sqlforCurNo;
-                    mySqlCmd.ExecuteNonQuery();
-                    mySqlCon.Close();
+                    try
+                    {
+                        mySqlCmd.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        mySqlCon.Close();
+                    }
                     return isHaveMaxSheetId;
                 }
                 catch (Exception ex1)

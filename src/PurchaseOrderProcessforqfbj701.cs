@@ -295,141 +295,149 @@ namespace StoreManager.PurchaseOrderProcess
             IDbCommand sqlCmd_insertDrugInfo = null;
 
             SqlProcessor.getSqlConForOrderSync(ref sqlCon_insertDrugInfo, ref sqlCmd_insertDrugInfo);
-            foreach (JObject j in (JArray)argObj["sorts"])
+            try
             {
-                if (j["sortListId"].ToString().Trim() == "1")
+                foreach (JObject j in (JArray)argObj["sorts"])
                 {
-                    argObj["LB"] = j["sortId"].ToString();
+                    if (j["sortListId"].ToString().Trim() == "1")
+                    {
+                        argObj["LB"] = j["sortId"].ToString();
+                        string typeid = GetResultStrinFormSQL(this.GetTypeId(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
+                        argObj["FenLeiId"] = typeid;
+                        argObj["LBId"] = typeid;
+                        argObj["rowindex"] = GetResultStrinFormSQL(this.GetRowIndex(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
+
+
+                    }
+                    else if (j["sortListId"].ToString().Trim() == "2")
+                    {
+                        argObj["JX"] = j["sortName"].ToString();
+                    }
+                    else if (j["sortListId"].ToString().Trim() == "3")
+                    {
+                        argObj["GSP"] = j["sortId"].ToString();
+                    }
+                    else if (j["sortListId"].ToString().Trim() == "4")
+                    {
+                        argObj["yxq"] = j["sortName"].ToString();
+                    }
+
+                }
+
+
+
+                #region 填充可能存在的全部药品分类情况
+
+                if (argObj["sorts"] != null && argObj["sorts"] is JArray)
+                {
+                    JArray argArray = argObj["sorts"] as JArray;
+                    for (int i1 = 0, count1 = (argArray as JArray).Count; i1 < count1; i1++)
+                    {
+                        if (argArray[i1] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}]为空", i1));
+
+                        }
+                        if (argArray[i1]["sortListId"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortListId]为空", i1));
+                        }
+                        if (argArray[i1]["sortId"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortId]为空", i1));
+                        }
+                        if (argArray[i1]["sortName"] == null)
+                        {
+                            throw new Exception(string.Format("sorts[{0}][sortName]为空", i1));
+                        }
+
+
+                        argObj["sortId_" + argObj["sorts"][i1]["sortListId"]] = argObj["sorts"][i1]["sortId"].ToString();
+                        argObj["sortName_" + argObj["sorts"][i1]["sortListId"]] = argObj["sorts"][i1]["sortName"].ToString();
+                    }
+                }
+                #endregion
+                #region 补全字段违空
+
+                if (argObj["LB"] == null)//填补LB-分类字段
+                {
+                    argObj["LB"] = "00000";
                     string typeid = GetResultStrinFormSQL(this.GetTypeId(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
                     argObj["FenLeiId"] = typeid;
                     argObj["LBId"] = typeid;
+
                     argObj["rowindex"] = GetResultStrinFormSQL(this.GetRowIndex(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
 
-
-                }
-                else if (j["sortListId"].ToString().Trim() == "2")
-                {
-                    argObj["JX"] = j["sortName"].ToString();
-                }
-                else if (j["sortListId"].ToString().Trim() == "3")
-                {
-                    argObj["GSP"] = j["sortId"].ToString();
-                }
-                else if (j["sortListId"].ToString().Trim() == "4")
-                {
-                    argObj["yxq"] = j["sortName"].ToString();
                 }
 
-            }
 
 
 
-            #region 填充可能存在的全部药品分类情况
+                #endregion
 
-            if (argObj["sorts"] != null && argObj["sorts"] is JArray)
-            {
-                JArray argArray = argObj["sorts"] as JArray;
-                for (int i1 = 0, count1 = (argArray as JArray).Count; i1 < count1; i1++)
+
+
+                #endregion
+
+
+                #region 使用药品习惯的最大编号并+1的sql语句插入
+
+                string sqlGetNewDrugCode = GetSqlforNewDrugCode(argObj);
+
+
+                string drugCode = this.GetResultStrinFormSQL(sqlGetNewDrugCode, sqlCmd_insertDrugInfo);
+
+                argObj["drugCode"] = drugCode;
+
+                debugLog.displayLog(drugCode, "");
+
+                #region 制取下一个rec
+
+                argObj["Rec"] = this.GetResultStrinFormSQL(this.GetRecId(), sqlCmd_insertDrugInfo);
+
+                #endregion
+                #endregion
+
+
+
+
+                #region 药品首营查重
+
+
+                try
                 {
-                    if (argArray[i1] == null)
+                    string tmpsql = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
+                    tmpsql = JsonProcess.replaceStr(tmpsql, argObj, null, "药品编码查询");
+
+                    debugLog.displayLog("药品首营查重sql语句" + tmpsql, "");
+
+                    if (!String.IsNullOrEmpty(this.GetResultStrinFormSQL(tmpsql)))
                     {
-                        throw new Exception(string.Format("sorts[{0}]为空", i1));
-
+                        debugLog.displayLog("查询药品编码是否存在 返回信息是：" + argObj["drugCode"].ToString() + "编码已存在", "[异常]");
+                        SqlProcessor.uploadStoreErrorLog("创建药品首营资料失败 返回系统已存在drugCode： " + argObj["drugCode"].ToString(), "proCreatDrugInfo");
+                        throw new Exception("查询药品编码是否存在");
                     }
-                    if (argArray[i1]["sortListId"] == null)
+                    else
                     {
-                        throw new Exception(string.Format("sorts[{0}][sortListId]为空", i1));
+                        debugLog.displayLog("药品首营查重通过,没有该重复编码", "[成功]");
+                        //继续创建
                     }
-                    if (argArray[i1]["sortId"] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}][sortId]为空", i1));
-                    }
-                    if (argArray[i1]["sortName"] == null)
-                    {
-                        throw new Exception(string.Format("sorts[{0}][sortName]为空", i1));
-                    }
-
-
-                    argObj["sortId_" + argObj["sorts"][i1]["sortListId"]] = argObj["sorts"][i1]["sortId"].ToString();
-                    argObj["sortName_" + argObj["sorts"][i1]["sortListId"]] = argObj["sorts"][i1]["sortName"].ToString();
                 }
-            }
-            #endregion
-            #region 补全字段违空
-
-            if (argObj["LB"] == null)//填补LB-分类字段
-            {
-                argObj["LB"] = "00000";
-                string typeid = GetResultStrinFormSQL(this.GetTypeId(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
-                argObj["FenLeiId"] = typeid;
-                argObj["LBId"] = typeid;
-
-                argObj["rowindex"] = GetResultStrinFormSQL(this.GetRowIndex(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
-
-            }
-
-
-
-
-            #endregion
-
-
-
-            #endregion
-
-
-            #region 使用药品习惯的最大编号并+1的sql语句插入
-
-            string sqlGetNewDrugCode = GetSqlforNewDrugCode(argObj);
-
-
-            string drugCode = this.GetResultStrinFormSQL(sqlGetNewDrugCode, sqlCmd_insertDrugInfo);
-
-            argObj["drugCode"] = drugCode;
-
-            debugLog.displayLog(drugCode, "");
-
-            #region 制取下一个rec
-
-            argObj["Rec"] = this.GetResultStrinFormSQL(this.GetRecId(), sqlCmd_insertDrugInfo);
-
-            #endregion
-            #endregion
-
-
-
-
-            #region 药品首营查重
-
-
-            try
-            {
-                string tmpsql = SysConfigRequest.Instance.SqlStrForDrugInfoCode;
-                tmpsql = JsonProcess.replaceStr(tmpsql, argObj, null, "药品编码查询");
-
-                debugLog.displayLog("药品首营查重sql语句" + tmpsql, "");
-
-                if (!String.IsNullOrEmpty(this.GetResultStrinFormSQL(tmpsql)))
+                catch (Exception e)
                 {
-                    debugLog.displayLog("查询药品编码是否存在 返回信息是：" + argObj["drugCode"].ToString() + "编码已存在", "[异常]");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料失败 返回系统已存在drugCode： " + argObj["drugCode"].ToString(), "proCreatDrugInfo");
-                    throw new Exception("查询药品编码是否存在");
+                    debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "[异常]");
+                    SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
+                    throw new Exception("查询药品编码出现异常：" + e.Message);
                 }
-                else
-                {
-                    debugLog.displayLog("药品首营查重通过,没有该重复编码", "[成功]");
-                    //继续创建
-                }
+
+
+                #endregion
             }
-            catch (Exception e)
+            catch
             {
-                debugLog.displayLog("查询药品编码是否存在发现异常 异常信息是：" + e.Message, "[异常]");
-                SqlProcessor.uploadStoreErrorLog("查询药品编码出现异常：" + e.Message, "proCreatDrugInfo");
-                throw new Exception("查询药品编码出现异常：" + e.Message);
+                sqlCon_insertDrugInfo.Close();
+                throw;
             }
-
-
-            #endregion
             IDbTransaction sqlTran = sqlCon_insertDrugInfo.BeginTransaction();
             sqlCmd_insertDrugInfo.Transaction = sqlTran;
             try
@@ -484,8 +492,8 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     Console.WriteLine("Rollback Exception Type: {0}", e2.GetType());
                     Console.WriteLine("  Message: {0}", e2.Message);
-                    debugLog.displayLog(e.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(e2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e2.Message, "proCreatDrugInfo");
                 }
 
                 reVal = false;
@@ -553,8 +561,14 @@ namespace StoreManager.PurchaseOrderProcess
                     string sqlstr = " UPDATE  dbo.MODETYPE SET  CurNo= RIGHT('" + unCodeString + "',10) +1   WHERE   HeadDefault ='JH'";
                     SqlProcessor.getSqlConForOrderSync(ref sqlCon1, ref sqlCmd1);
                     sqlCmd1.CommandText = sqlstr;
-                    sqlCmd1.ExecuteNonQuery();
-                    sqlCon1.Close();
+                    try
+                    {
+                        sqlCmd1.ExecuteNonQuery();
+                    }
+                    finally
+                    {
+                        sqlCon1.Close();
+                    }
 
 
                     return unCodeString;

@@ -114,7 +114,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     foreach (DataColumn c in t.Columns)
                     {
-                        string vals = (string)r[c];
+                        string vals = r[c].ToString();
                         b = true;
                         break;
                     }
@@ -218,6 +218,10 @@ namespace StoreManager.PurchaseOrderProcess
                     }
                 }
             }
+            if (lsReDrugCode.Equals(""))
+            {
+                lsReDrugCode = "YD" + DateTime.Now.ToString("yyMMdd") + "0000";
+            }
             string lsDrugCodeHead = lsReDrugCode.Substring(0, 2);
             string lsDrugCodeTwo = lsReDrugCode.Substring(2, lsReDrugCode.Length - 6);
             string lsDrugCodeCenter = lsReDrugCode.Substring(lsReDrugCode.Length - 4, 4);
@@ -233,9 +237,10 @@ namespace StoreManager.PurchaseOrderProcess
                 lsDrugCodeCenter = "0001";
             }
 
-            lsReDrugCode = lsDrugCodeHead + lsDrugCodeCenter;
-            innerOrderId = lsDrugCodeHead + lsDrugCodeCenter;
-            orderId = lsDrugCodeHead + sheetType + lsDrugCodeCenter;
+            string lsDrugCodeDate = DateTime.Now.ToString("yyMMdd");
+            lsReDrugCode = lsDrugCodeHead + lsDrugCodeDate + lsDrugCodeCenter;
+            innerOrderId = lsDrugCodeHead + lsDrugCodeDate + lsDrugCodeCenter;
+            orderId = lsDrugCodeHead + sheetType + lsDrugCodeDate + lsDrugCodeCenter;
             
             return lsReDrugCode;
         }

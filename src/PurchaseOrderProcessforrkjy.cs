@@ -169,7 +169,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (sqlstrT.Contains(";"))
                     {
-                        string[] sqlstrs = sqlstrT.Split(';');
+                        string[] sqlstrs = sqlstrT.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
                         result2 = 0;
                         for (int i = 0; i < sqlstrs.Length; i++)
                         {
@@ -215,7 +215,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (sqlstrT2.Contains(";"))
                         {
-                            string[] sqlstrs = sqlstrT2.Split(';');
+                            string[] sqlstrs = sqlstrT2.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
                             resflag = 0;
                             for (int i = 0; i < sqlstrs.Length; i++)
                             {
@@ -258,7 +258,7 @@ namespace StoreManager.PurchaseOrderProcess
                     {
                         if (sqlstrTU2.Contains(";"))
                         {
-                            string[] sqlstrs = sqlstrTU2.Split(';');
+                            string[] sqlstrs = sqlstrTU2.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
                             result2 = 0;
                             for (int i = 0; i < sqlstrs.Length; i++)
                             {
@@ -299,7 +299,7 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     if (sqlstrTU.Contains(";"))
                     {
-                        string[] sqlstrs = sqlstrTU.Split(';');
+                        string[] sqlstrs = sqlstrTU.Split(new char[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries);
                         result2 = 0;
                         for (int i = 0; i < sqlstrs.Length; i++)
                         {

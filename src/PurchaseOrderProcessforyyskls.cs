@@ -166,7 +166,7 @@ namespace StoreManager.PurchaseOrderProcess
 
 
             innerOrderId = maxbillnoResult;
-            orderId = GetResultStrinFormSQL(sqlStrForNewBill, sqlCmd);
+            orderId = maxbillnoResult;
         }
 
         public override string getOfficialDbName()

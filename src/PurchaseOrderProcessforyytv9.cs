@@ -850,8 +850,8 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     System.Console.WriteLine("Rollback Exception Type: {0}", ex.GetType());
                     System.Console.WriteLine("  Message: {0}", ex.Message);
-                    debugLog.displayLog(e.Message);
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex.Message);
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
                 }
 
                 result = false;

@@ -145,26 +145,34 @@ namespace StoreManager.PurchaseOrderProcess
             IDbCommand dbc = null;
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref dbc);
 
-            foreach (JObject sortItem in (JArray)jOrder["sorts"])
+            try
             {
-                if (sortItem["sortListId"].ToString().Trim() == "1")
+                foreach (JObject sortItem in (JArray)jOrder["sorts"])
                 {
-                    jOrder["LB"] = sortItem["sortId"].ToString();
+                    if (sortItem["sortListId"].ToString().Trim() == "1")
+                    {
+                        jOrder["LB"] = sortItem["sortId"].ToString();
+                    }
+                    else if (sortItem["sortListId"].ToString().Trim() == "2")
+                    {
+                        jOrder["HS"] = sortItem["sortId"].ToString();
+                    }
+                    else if (sortItem["sortListId"].ToString().Trim() == "3")
+                    {
+                        jOrder["JX"] = sortItem["sortName"].ToString();
+                    }
                 }
-                else if (sortItem["sortListId"].ToString().Trim() == "2")
-                {
-                    jOrder["HS"] = sortItem["sortId"].ToString();
-                }
-                else if (sortItem["sortListId"].ToString().Trim() == "3")
-                {
-                    jOrder["JX"] = sortItem["sortName"].ToString();
-                }
-            }
-            string sortIdForSql = (string)jOrder["LB"];
-            string strsqlforDrugCode = string.Format(GetSqlforNewDrugCode(), sortIdForSql == null ? null : sortIdForSql.Replace("'", "''"));
-            string drugcode = GetResultStrinFormSQL(strsqlforDrugCode, dbc);
+                string sortIdForSql = (string)jOrder["LB"];
+                string strsqlforDrugCode = string.Format(GetSqlforNewDrugCode(), sortIdForSql == null ? null : sortIdForSql.Replace("'", "''"));
+                string drugcode = GetResultStrinFormSQL(strsqlforDrugCode, dbc);
 
-            jOrder["drugCode"] = drugcode;
+                jOrder["drugCode"] = drugcode;
+            }
+            catch
+            {
+                sqlConn.Close();
+                throw;
+            }
             IDbTransaction transaction = sqlConn.BeginTransaction();
             dbc.Transaction = transaction;
             try
@@ -214,9 +222,9 @@ namespace StoreManager.PurchaseOrderProcess
                 {
                     Console.WriteLine("Rollback Exception Type: {0}", threadException.GetType());
                     Console.WriteLine("  Message: {0}", threadException.Message);
-                    debugLog.displayLog(setupException.Message,
+                    debugLog.displayLog(threadException.Message,
                                   "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + setupException.Message, "proCreatDrugInfo");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + threadException.Message, "proCreatDrugInfo");
                 }
 
                 bResult = false;
@@ -310,21 +318,21 @@ namespace StoreManager.PurchaseOrderProcess
 
                 if ("BHS" == type)
                 {
-                    string sql = "SELECT 'BHS'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( bhno , Len ( bhno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4 )))+1)     end  from t_bhd_master where Substring (bhno,1, 12 ) ='BHS001'+ RIGHT(CONVERT(VARCHAR,GETDATE(),112),6) ";
+                    string sql = "SELECT 'BHS'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( bhno , Len ( bhno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( bhno , Len ( bhno ) - 3 , 4 )))+1)     end  from t_bhd_master where Substring (bhno,1, 11 ) ='BHS'+ CONVERT(VARCHAR,GETDATE(),112) ";
                     retVal = GetResultStrinFormSQL(sql, dbc);
                     debugLog.displayLog(retVal, "");
                     return retVal;
                 }
                 else if ("CGD" == type)
                 {
-                    string sql = "SELECT 'CGD'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( dhno , Len ( dhno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4 )))+1)     end  from t_dhd_master where Substring (dhno,1, 12 ) ='CGD001'+ RIGHT(CONVERT(VARCHAR,GETDATE(),112),6) ";
+                    string sql = "SELECT 'CGD'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( dhno , Len ( dhno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( dhno , Len ( dhno ) - 3 , 4 )))+1)     end  from t_dhd_master where Substring (dhno,1, 11 ) ='CGD'+ CONVERT(VARCHAR,GETDATE(),112) ";
                     retVal = GetResultStrinFormSQL(sql, dbc);
                     debugLog.displayLog(retVal, "");
                     return retVal;
                 }
                 else
                 {
-                    string sql = "SELECT 'RKD'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( rkno , Len ( rkno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4 )))+1)     end  from t_rkd_master where Substring (rkno,1, 12 ) ='RKD001'+ RIGHT(CONVERT(VARCHAR,GETDATE(),112),6) ";
+                    string sql = "SELECT 'RKD'+ CONVERT(VARCHAR,GETDATE(),112) + CASE WHEN  max ( substring ( rkno , Len ( rkno ) - 3 , 4 ) ) IS NULL THEN '0001' ELSE  CASE WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=1 THEN '000' WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=2 THEN '00' WHEN LEN(CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4)))+1)=3 THEN '0' ELSE '' END +  CONVERT(VARCHAR,CONVERT(INT,MAX( substring ( rkno , Len ( rkno ) - 3 , 4 )))+1)     end  from t_rkd_master where Substring (rkno,1, 11 ) ='RKD'+ CONVERT(VARCHAR,GETDATE(),112) ";
                     retVal = GetResultStrinFormSQL(sql, dbc);
                     debugLog.displayLog(retVal, "");
                     return retVal;

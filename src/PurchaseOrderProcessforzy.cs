@@ -152,46 +152,54 @@ namespace StoreManager.PurchaseOrderProcess
             IDbCommand sqlCmd = null;
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
 
-            foreach (JObject sortInfo in (JArray)jObj["sorts"])
+            try
             {
-                if (sortInfo["sortListId"].ToString().Trim() == "1")
+                foreach (JObject sortInfo in (JArray)jObj["sorts"])
                 {
-                    jObj["LB"] = sortInfo["sortId"].ToString();
+                    if (sortInfo["sortListId"].ToString().Trim() == "1")
+                    {
+                        jObj["LB"] = sortInfo["sortId"].ToString();
+                    }
+                    else if (sortInfo["sortListId"].ToString().Trim() == "2")
+                    {
+                        jObj["HS"] = sortInfo["sortId"].ToString();
+                    }
+                    else if (sortInfo["sortListId"].ToString().Trim() == "3")
+                    {
+                        jObj["JX"] = sortInfo["sortName"].ToString();
+                    }
                 }
-                else if (sortInfo["sortListId"].ToString().Trim() == "2")
-                {
-                    jObj["HS"] = sortInfo["sortId"].ToString();
-                }
-                else if (sortInfo["sortListId"].ToString().Trim() == "3")
-                {
-                    jObj["JX"] = sortInfo["sortName"].ToString();
-                }
-            }
 
-            if (jObj["sorts"] != null || !(jObj["sorts"] is JArray))
+                if (jObj["sorts"] != null || !(jObj["sorts"] is JArray))
+                {
+                    JArray sortsArray = jObj["sorts"] as JArray;
+                    for (int i = 0, size = sortsArray.Count; i < size; i++)
+                    {
+                        if (sortsArray[i] == null)
+                            throw new Exception(string.Format("sorts[{0}]为空", i));
+                        if (sortsArray[i]["sortListId"] == null)
+                            throw new Exception(string.Format("sorts[{0}][sortListId]为空", i));
+                        if (sortsArray[i]["sortId"] == null)
+                            throw new Exception(string.Format("sorts[{0}][sortId]为空", i));
+                        if (sortsArray[i]["sortName"] == null)
+                            throw new Exception(string.Format("sorts[{0}][sortName]为空", i));
+                        jObj["sortId_" + jObj["sorts"][i]["sortListId"]] = jObj["sorts"][i]["sortId"].ToString();
+                        jObj["sortName_" + jObj["sorts"][i]["sortListId"]] = jObj["sorts"][i]["sortName"].ToString();
+                    }
+                }
+                string sortPrefix = jObj["LB"] == null ? "" : jObj["LB"].ToString().Replace("'", "''");
+                string sqlStr = String.Format(GetSqlforNewDrugCode(), sortPrefix);
+                string sqlStrForCreateDrugInfo = GetResultStrinFormSQL(sqlStr, sqlCmd);
+
+
+                jObj["drugCode"] = sqlStrForCreateDrugInfo;
+                debugLog.displayLog("newDrugCode", "");
+            }
+            catch
             {
-                JArray sortsArray = jObj["sorts"] as JArray;
-                for (int i = 0, size = sortsArray.Count; i < size; i++)
-                {
-                    if (sortsArray[i] == null)
-                        throw new Exception(string.Format("sorts[{0}]为空", i));
-                    if (sortsArray[i]["sortListId"] == null)
-                        throw new Exception(string.Format("sorts[{0}][sortListId]为空", i));
-                    if (sortsArray[i]["sortId"] == null)
-                        throw new Exception(string.Format("sorts[{0}][sortId]为空", i));
-                    if (sortsArray[i]["sortName"] == null)
-                        throw new Exception(string.Format("sorts[{0}][sortName]为空", i));
-                    jObj["sortId_" + jObj["sorts"][i]["sortListId"]] = jObj["sorts"][i]["sortId"].ToString();
-                    jObj["sortName_" + jObj["sorts"][i]["sortListId"]] = jObj["sorts"][i]["sortName"].ToString();
-                }
+                sqlConn.Close();
+                throw;
             }
-            string sortPrefix = jObj["LB"] == null ? "" : jObj["LB"].ToString().Replace("'", "''");
-            string sqlStr = String.Format(GetSqlforNewDrugCode(), sortPrefix);
-            string sqlStrForCreateDrugInfo = GetResultStrinFormSQL(sqlStr, sqlCmd);
-
-
-            jObj["drugCode"] = sqlStrForCreateDrugInfo;
-            debugLog.displayLog("newDrugCode", "");
 
             IDbTransaction trans = sqlConn.BeginTransaction();
             sqlCmd.Transaction = trans;
@@ -238,8 +246,8 @@ namespace StoreManager.PurchaseOrderProcess
                     Console.WriteLine("Rollback Exception Type: {0}", ex2.GetType());
                     Console.WriteLine("  Message: {0}", ex2.Message);
 
-                    debugLog.displayLog(e.Message, "");
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + e.Message, "proCreatDrugInfo");
+                    debugLog.displayLog(ex2.Message, "");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
                 }
 
                 result = false;

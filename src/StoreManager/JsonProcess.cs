@@ -10,7 +10,7 @@ namespace StoreManager
     static class JsonProcess
     {
         /// <summary>
-        /// 把sql中的$字段名$替换为明细或订单中该字段的值 明细优先
+        /// 把sql中的$字段名$或VAL_字段名替换为明细或订单中该字段的值 明细优先
         /// </summary>
         /// <param name="sql">配置的sql</param>
         /// <param name="jOrder">订单数据</param>
@@ -19,9 +19,9 @@ namespace StoreManager
         /// <returns>替换后的sql</returns>
         public static string replaceStr(string sql, JObject jOrder, JObject jDetail, string what)
         {
-            return Regex.Replace(sql, @"\$(\w+)\$", match =>
+            return Regex.Replace(sql, @"\$(\w+)\$|VAL_(\w+)", match =>
             {
-                string name = match.Groups[1].Value;
+                string name = match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
                 JToken value = (jDetail != null && jDetail[name] != null) ? jDetail[name] : (jOrder != null ? jOrder[name] : null);
                 if (value == null)
                 {

@@ -1325,7 +1325,7 @@ namespace StoreManager
                         debugLog.displayLog("创建药品首营资料回滚出现异常, Commit Exception Type为：" + ex2.GetType(), "[异常]");
                     }
 
-                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex.Message, "proCreatDrugInfo");
+                    SqlProcessor.uploadStoreErrorLog("创建药品首营资料回滚出现异常：" + ex2.Message, "proCreatDrugInfo");
 
                 }
                 isSuccessful = false;
@@ -1517,7 +1517,10 @@ namespace StoreManager
             {
                 throw new Exception("运行sql获取值出错,错误为:" + ex.Message + ",运行的sql为: " + sql);
             }
-            if (sqlConn != null) { sqlConn.Close(); }
+            finally
+            {
+                if (sqlConn != null) { sqlConn.Close(); }
+            }
             return result;
         }
     }
