@@ -14,9 +14,9 @@ namespace StoreManager.Tests
             JObject order = new JObject { { "orderId", 7 }, { "drugCode", "order" }, { "memo", null } };
             JObject detail = new JObject { { "drugCode", "O'Neil" } };
 
-            string sql = JsonProcess.replaceStr("$orderId$ '$drugCode$' '$memo$'", order, detail, "测试");
+            string sql = JsonProcess.replaceStr("$orderId$ '$drugCode$' '$memo$' 'VAL_drugCode'+VAL_orderId", order, detail, "测试");
 
-            Assert.Equal("7 'O''Neil' ''", sql);
+            Assert.Equal("7 'O''Neil' '' 'O''Neil'+7", sql);
         }
 
         [Fact]

@@ -92,6 +92,19 @@ namespace StoreManager.Tests
         }
 
         [Fact]
+        public void NewDrugCodeGivesItsConnectionBack()
+        {
+            string connections = "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'storemanager'";
+            link.Send(new { msgType = 415, msgId = "t415-1" });
+            string before = ErpDatabase.Scalar(connections);
+
+            link.Send(new { msgType = 415, msgId = "t415-2" });
+            link.Send(new { msgType = 415, msgId = "t415-3" });
+
+            Assert.Equal(before, ErpDatabase.Scalar(connections));
+        }
+
+        [Fact]
         public void PriceChangeUpdatesTheDrug()
         {
             JObject answer = link.Send(new { msgType = 417, msgId = "t417", data = new { drugCode = "100001", price = 13.2 } });
@@ -101,6 +114,27 @@ namespace StoreManager.Tests
             Assert.Equal(418, (int)answer["msgType"]);
             Assert.Equal(200, (int)answer["code"]);
             Assert.Equal("13.20", price);
+        }
+
+        [Fact]
+        public void FailedPriceChangeIsRolledBackAndHoldsNoLock()
+        {
+            string updatePrice = SysConfigRequest.Instance.SqlforUpdateDrugPrice;
+            SysConfigRequest.Instance.SqlforUpdateDrugPrice = updatePrice + "; SELECT NoSuchColumn FROM bsgoods";
+            JObject answer = link.Send(new { msgType = 417, msgId = "t417-3", data = new { drugCode = "100002", price = 99 } });
+            SysConfigRequest.Instance.SqlforUpdateDrugPrice = updatePrice;
+            IDbConnection sqlConn = null;
+            IDbCommand sqlCmd = null;
+            SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
+            using (sqlConn)
+            {
+                SqlProcessor.ExecuteCommd("SET SESSION innodb_lock_wait_timeout = 1", sqlCmd);
+
+                Assert.Equal(4003, (int)answer["code"]);
+                Assert.Equal(1, SqlProcessor.ExecuteCommd("UPDATE bsgoods SET Stock = Stock + 1 WHERE GoodsItemID = 100002", sqlCmd));
+                SqlProcessor.ExecuteCommd("UPDATE bsgoods SET Stock = Stock - 1 WHERE GoodsItemID = 100002", sqlCmd);
+            }
+            Assert.NotEqual("99.00", ErpDatabase.Scalar("SELECT Price FROM bsgoods WHERE GoodsItemID = 100002"));
         }
 
         [Fact]

@@ -20,8 +20,6 @@ namespace StoreManager
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new MainNew());
-            //升级检查线程为前台线程 主窗体关闭后结束进程
-            Environment.Exit(0);
         }
     }
 }

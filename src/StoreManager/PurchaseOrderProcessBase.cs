@@ -976,14 +976,14 @@ namespace StoreManager
                             catch (Exception ex)
                             {
                                 SqlProcessor.uploadStoreErrorLog(ex.Message.ToString(), "getOfficialDbName");
-                                return "";
+                                return dbName;
                             }
                             finally
                             {
                                 mysqlConn.Close();
                             }
                         }
-                        return "";
+                        return dbName;
                     case "oracle":
                         return "";
                     case "access":
@@ -996,7 +996,8 @@ namespace StoreManager
             }
             catch (Exception ex)
             {
-                return "";
+                SqlProcessor.uploadStoreErrorLog("寻找匹配数据库发生异常: " + ex.Message, "getOfficialDbName");
+                return dbName;
             }
         }
 
@@ -1435,8 +1436,12 @@ namespace StoreManager
             catch (Exception ex)
             {
                 debugLog.displayLog("药品价格修改异常 异常信息是：" + jData.ToString(), "[异常]");
-
+                idbTran.Rollback();
                 throw ex;
+            }
+            finally
+            {
+                sqlConn.Close();
             }
             return isSuccessful;
         }
@@ -1447,9 +1452,9 @@ namespace StoreManager
         /// <returns>返回存在的最大编码值</returns>
         public virtual string GetNewDrugCode(Log debugLog)
         {
+            IDbConnection sqlConn = null;
             try
             {
-                IDbConnection sqlConn = null;
                 IDbCommand sqlCmd = null;
                 SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
                 return GetResultStrinFormSQL(GetSqlforNewDrugCode(), sqlCmd);
@@ -1459,6 +1464,10 @@ namespace StoreManager
                 debugLog.displayLog("请求获取自编码 发生异常 " + ex.Message, "[异常]");
                 SqlProcessor.uploadStoreErrorLog("请求获取自编码 发生异常：" + ex.Message, "proRemoteOrder");
                 throw ex;
+            }
+            finally
+            {
+                if (sqlConn != null) { sqlConn.Close(); }
             }
         }
 

@@ -87,7 +87,7 @@ namespace StoreManager
                 else if (quickFiles.Count == 1)
                 {
                     //如果只有一个必定是当前程序的快捷方式
-                    CheckShortcut(SystemStartPath, QuickName, AppAllPath, QuickName, isSelfStart: true);
+                    CheckShortcut(SystemStartPath, System.IO.Path.GetFileNameWithoutExtension(quickFiles[0]), AppAllPath, QuickName, isSelfStart: true);
                 }
             }
             else
@@ -150,10 +150,9 @@ namespace StoreManager
             }
             catch (Exception ex)
             {
-                // Any failure, such as an access error or a COM error, is swallowed and reported
-                // only through the false return. SetAutoStart and CreateDesktopQuick ignore that
-                // result.
-                var Temp = ex.Message;
+                // Any failure, such as an access error or a COM error, is logged and reported
+                // through the false return.
+                Log.displayLog("创建快捷方式失败：" + ex.Message, "[异常]");
             }
             return false;
         }

@@ -32,7 +32,7 @@ namespace StoreManager
                     {
                         Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(测试服)上拉取下载", "");
                     }
-                    zdyUpdateUlr = "http://dl.update-host.example/package/dian/test-update/update-zdyV1.exe";
+                    zdyUpdateUlr = "https://dl.update-host.example/package/dian/test-update/update-zdyV1.exe";
                 }
                 else
                 {
@@ -40,7 +40,7 @@ namespace StoreManager
                     {
                         Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(正式服)上拉取下载", "");
                     }
-                    zdyUpdateUlr = "http://dl.update-host.example/package/dian/prod-update/update-zdyV1.exe";
+                    zdyUpdateUlr = "https://dl.update-host.example/package/dian/prod-update/update-zdyV1.exe";
                 }
                 
 
@@ -49,6 +49,7 @@ namespace StoreManager
             }
 
             proThreadForUpdate = new Thread(new System.Threading.ThreadStart(startWorkForUpdate));
+            proThreadForUpdate.IsBackground = true;
             proThreadForUpdate.Start(); 
         }
         //处理线程执行的方法();
@@ -101,7 +102,8 @@ namespace StoreManager
         public bool CheckBeginUpdate(bool isUpdateByHand = false)
         {
             bool isExistUpdateFile = false;
-            //如果是手动升级 收到后台客户端下发的强制升级业务数据需要重置升级策略
+            int updateNew = UPDATE_NEW;
+            //如果是手动升级 收到后台客户端下发的强制升级业务数据需要重置本次的升级策略
             if (isUpdateByHand == true)
             {
                 UPDATE_NEW = SysConfigRequest.Instance.IsForceUpdateNew;
@@ -184,6 +186,7 @@ namespace StoreManager
                 }
                 SqlProcessor.uploadStoreErrorLog("获取升级版本信息出现异常：" + ex.Message, "startWorkForUpdate");
             }
+            UPDATE_NEW = updateNew;
 
             return isExistUpdateFile;
         }
@@ -366,12 +369,14 @@ namespace StoreManager
             {
                 File.Delete(tempFile);    //存在则删除
             }
+            FileStream fs = null;
+            Stream s = null;
             try
             {
-                FileStream fs = new FileStream(tempFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite); //创建写入文件 
+                fs = new FileStream(tempFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite); //创建写入文件 
                 HttpWebRequest wReq = WebRequest.Create(url) as HttpWebRequest;  //打开链接
                 HttpWebResponse wResp = wReq.GetResponse() as HttpWebResponse;
-                Stream s = wResp.GetResponseStream();
+                s = wResp.GetResponseStream();
                 byte[] bytes = new byte[1024];
                 int size = s.Read(bytes, 0, (int)bytes.Length);
                 while (size > 0)
@@ -395,6 +400,11 @@ namespace StoreManager
                     Global.getNewMain().DebugLog.displayLog("下载升级文件请求出错：" + e.Message, "");
                 }
                 SqlProcessor.uploadStoreErrorLog("下载升级文件请求出错：" + e.Message, "HttpDownload");
+            }
+            finally
+            {
+                if (s != null) { s.Close(); }
+                if (fs != null) { fs.Close(); }
             }
             return false;
         }
