@@ -54,18 +54,18 @@ namespace StoreManager.PurchaseOrderProcess
                 sql1 = "SJ-" + DateTime.Now.ToString("yyyy-MM-dd") + "-";
             }
 
-            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0}", type);
+            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' ELSE '' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0}", type);
 
             if (type == "2205")
             {
                 sql1 = "YP-" + DateTime.Now.ToString("yyyy-MM-dd") + "-";
-                sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  gspSNStyle WHERE  BillType = {0}", type);
+                sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' ELSE '' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  gspSNStyle WHERE  BillType = {0}", type);
 
             }
             if (type == "2222")
             {
                 sql1 = "GJ-" + DateTime.Now.ToString("yyyy-MM-dd") + "-";
-                sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  gspSNStyle WHERE  BillType = {0}", type);
+                sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' ELSE '' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  gspSNStyle WHERE  BillType = {0}", type);
             }
             else if (type == "YP")
             {
@@ -110,7 +110,7 @@ namespace StoreManager.PurchaseOrderProcess
                 sql1 = "CR0000";
             }
 
-            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0} and Y_ID = 2 ", type);   
+            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' ELSE '' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0} and Y_ID = 2 ", type);   
 
             String num = GetResultStrinFormSQL(sql, sqlCmd);
 
@@ -151,7 +151,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
 
 
-            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0} and Y_ID=2", type);
+            String sql = String.Format("SELECT  CASE WHEN LEN(MAX(SNCount)+1)=4 THEN '' WHEN LEN(MAX(SNCount)+1)=3 THEN '0' WHEN LEN(MAX(SNCount)+1)=2 THEN '00' WHEN LEN(MAX(SNCount)+1)=1 THEN '000' ELSE '' END + CONVERT(VARCHAR,MAX(SNCount)+1)   FROM  BillSNStyle WHERE  BillType = {0} and Y_ID=2", type);
 
            
 

@@ -76,11 +76,11 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 dataRow["goInnerOrderId"] = "";//盘点自营用，经营类型中来源经营自营店时需要用到，参考自营店采购从配送中心返回的订单ID，修改为buyInnerOrderId
                 dataRow["goOrderId"] = "";//盘点自营用，经营类型中来源经营自营店时需要用到，参考总部采购到配送中心返回的订单ID，修改为buyOrderId
-                foreach (JObject tmp in (JArray)dataRow["sorts"])
+                foreach (JObject tmp in (JArray)dataRow["sorts"] ?? new JArray())
                 {
-                    if (tmp["sortListId"].ToString().Trim() == "1") dataRow["type1"] = tmp["sortName"].ToString();
-                    else if (tmp["sortListId"].ToString().Trim() == "2") dataRow["type2"] = tmp["sortName"].ToString();
-                    else if (tmp["sortListId"].ToString().Trim() == "3") dataRow["jx"] = tmp["sortName"].ToString();
+                    if (Convert.ToString(tmp["sortListId"]).Trim() == "1") dataRow["type1"] = tmp["sortName"].ToString();
+                    else if (Convert.ToString(tmp["sortListId"]).Trim() == "2") dataRow["type2"] = tmp["sortName"].ToString();
+                    else if (Convert.ToString(tmp["sortListId"]).Trim() == "3") dataRow["jx"] = tmp["sortName"].ToString();
                 }
                 if (dataRow["sorts"] != null&&dataRow["sorts"] is JArray)
                 {

@@ -98,13 +98,13 @@ namespace StoreManager.PurchaseOrderProcess
             try
             {
 
-                foreach (JObject tmp in (JArray)dataRow["sorts"])
+                foreach (JObject tmp in (JArray)dataRow["sorts"] ?? new JArray())
                 {
-                    if (tmp["sortListId"].ToString().Trim() == "1") dataRow["type1"] = tmp["sortName"].ToString();
-                    else if (tmp["sortListId"].ToString().Trim() == "2") dataRow["type2"] = tmp["sortName"].ToString();
-                    else if (tmp["sortListId"].ToString().Trim() == "3") dataRow["jx"] = tmp["sortName"].ToString();
+                    if (Convert.ToString(tmp["sortListId"]).Trim() == "1") dataRow["type1"] = tmp["sortName"].ToString();
+                    else if (Convert.ToString(tmp["sortListId"]).Trim() == "2") dataRow["type2"] = tmp["sortName"].ToString();
+                    else if (Convert.ToString(tmp["sortListId"]).Trim() == "3") dataRow["jx"] = tmp["sortName"].ToString();
                 }
-                if (dataRow["sorts"] != null || !(dataRow["sorts"] is JArray))
+                if (dataRow["sorts"] != null && dataRow["sorts"] is JArray)
                 {
                     var jArrSorts = dataRow["sorts"] as JArray;
                     for (int i = 0, j = jArrSorts.Count; i < j; i++)

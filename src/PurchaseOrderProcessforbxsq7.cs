@@ -127,23 +127,23 @@ namespace StoreManager.PurchaseOrderProcess
             debugLog.displayLog("开始进行商品属性类别列表的处理","");
             try
             {
-                JArray sortJsons = (JArray)storeRecJson["sorts"];
+                JArray sortJsons = (JArray)storeRecJson["sorts"] ?? new JArray();
                 foreach (JObject sortJson in sortJsons)
                 {
-                    if (sortJson["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(sortJson["sortListId"]).Trim() == "1")
                     {
                         storeRecJson["type1"] = sortJson["sortName"].ToString();
                     }
-                    else if (sortJson["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(sortJson["sortListId"]).Trim() == "2")
                     {
                         storeRecJson["type2"] = sortJson["sortName"].ToString();
                     }
-                    else if (sortJson["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(sortJson["sortListId"]).Trim() == "3")
                     {
                         storeRecJson["jx"] = sortJson["sortName"].ToString();
                     }
                 }
-                if (storeRecJson["sorts"] != null || !(storeRecJson["sorts"] is JArray))
+                if (storeRecJson["sorts"] != null && storeRecJson["sorts"] is JArray)
                 {
                     JArray sortJsons1 = storeRecJson["sorts"] as JArray;
                     int count11 = sortJsons1.Count;

@@ -312,7 +312,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (String.IsNullOrEmpty(id))
                     {
                         id = machineNum + "0000000";
-                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 7, {0} )", int.Parse(id) + 1);
+                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 7, {0} )", long.Parse(id) + 1);
                         dbc.CommandText = insertsql;
                         dbc.ExecuteNonQuery();
                     }
@@ -329,7 +329,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (String.IsNullOrEmpty(id))
                     {
                         id = machineNum + "0000000";
-                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", int.Parse(id) + 1);
+                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", long.Parse(id) + 1);
                         dbc.CommandText = insertsql;
                         dbc.ExecuteNonQuery();
                     }
@@ -345,7 +345,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (String.IsNullOrEmpty(id))
                     {
                         id = machineNum + "0000000";
-                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", int.Parse(id) + 1);
+                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", long.Parse(id) + 1);
                         dbc.CommandText = insertsql;
                         dbc.ExecuteNonQuery();
                     }
@@ -361,7 +361,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (String.IsNullOrEmpty(id))
                     {
                         id = machineNum + "0000000";
-                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", int.Parse(id) + 1);
+                        String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 6, {0} )", long.Parse(id) + 1);
                         dbc.CommandText = insertsql;
                         dbc.ExecuteNonQuery();
                     }
@@ -376,7 +376,7 @@ namespace StoreManager.PurchaseOrderProcess
                 if (String.IsNullOrEmpty(id))
                 {
                     id = machineNum + "0000000";
-                    String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 2, {0} )", int.Parse(id) + 1);
+                    String insertsql = String.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 2, {0} )", long.Parse(id) + 1);
                     dbc.CommandText = insertsql;
                     dbc.ExecuteNonQuery();
                 }

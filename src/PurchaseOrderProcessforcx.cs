@@ -188,21 +188,21 @@ namespace StoreManager.PurchaseOrderProcess
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
             try
             {
-                foreach(JObject jsort in (JArray)jData["sorts"])
+                foreach(JObject jsort in (JArray)jData["sorts"] ?? new JArray())
                 {
-                    if(jsort["sortListId"].ToString().Trim() == "1")
+                    if(Convert.ToString(jsort["sortListId"]).Trim() == "1")
                     {
                         jData["JX"] = jsort["sortName"].ToString();
                     }
-                    else if (jsort["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(jsort["sortListId"]).Trim() == "2")
                     {
                         jData["LB"] = jsort["sortId"].ToString();
                     }
-                    else if (jsort["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(jsort["sortListId"]).Trim() == "3")
                     {
                         jData["businessscope"] = jsort["sortName"].ToString();
                     }
-                    else if (jsort["sortListId"].ToString().Trim() == "4")
+                    else if (Convert.ToString(jsort["sortListId"]).Trim() == "4")
                     {
                         jData["chflx"] = jsort["sortName"].ToString();
                     }

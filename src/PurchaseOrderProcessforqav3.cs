@@ -56,22 +56,22 @@ namespace StoreManager.PurchaseOrderProcess
             debugLog.displayLog("开始进行商品属性类别列表的处理","");
             try
             {
-                JArray sortJsons = (JArray)storeRecJson["sorts"];
+                JArray sortJsons = (JArray)storeRecJson["sorts"] ?? new JArray();
                 foreach (JObject sortJson in sortJsons)
                 {
-                    if (sortJson["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(sortJson["sortListId"]).Trim() == "1")
                     {
                         storeRecJson["JX"] = sortJson["sortName"].ToString();
                     }
-                    else if (sortJson["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(sortJson["sortListId"]).Trim() == "2")
                     {
                         storeRecJson["ZDW"] = sortJson["sortName"].ToString();
                     }
-                    else if (sortJson["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(sortJson["sortListId"]).Trim() == "3")
                     {
                         storeRecJson["YSLX"] = sortJson["sortName"].ToString();
                     }
-                    else if (sortJson["sortListId"].ToString().Trim() == "4")
+                    else if (Convert.ToString(sortJson["sortListId"]).Trim() == "4")
                     {
                         storeRecJson["CCLB"] = sortJson["sortName"].ToString();
                     }

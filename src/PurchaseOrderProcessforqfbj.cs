@@ -292,10 +292,10 @@ namespace StoreManager.PurchaseOrderProcess
             try
             {
                 #region 药品分类系统
-                foreach (JObject childJo in (JArray)parObj["sorts"])
+                foreach (JObject childJo in (JArray)parObj["sorts"] ?? new JArray())
                 {
                     //替换分类处理逻辑  20150416
-                    if (childJo["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(childJo["sortListId"]).Trim() == "1")
                     {
                         parObj["LB"] = childJo["sortId"].ToString();
                         string sqlTypeIdForMinType = GetTypeId(parObj["LB"].ToString());
@@ -305,15 +305,15 @@ namespace StoreManager.PurchaseOrderProcess
                         parObj["rowindex"] = GetResultStrinFormSQL(GetRowIndex(parObj["LB"].ToString()), mySqlCmd);
 
                     }
-                    else if (childJo["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(childJo["sortListId"]).Trim() == "2")
                     {
                         parObj["JX"] = childJo["sortName"].ToString();
                     }
-                    else if (childJo["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(childJo["sortListId"]).Trim() == "3")
                     {
                         parObj["GSP"] = childJo["sortId"].ToString();
                     }
-                    else if (childJo["sortListId"].ToString().Trim() == "4")
+                    else if (Convert.ToString(childJo["sortListId"]).Trim() == "4")
                     {
                         parObj["yxq"] = childJo["sortName"].ToString();
                     }

@@ -297,9 +297,9 @@ namespace StoreManager.PurchaseOrderProcess
             SqlProcessor.getSqlConForOrderSync(ref sqlCon_insertDrugInfo, ref sqlCmd_insertDrugInfo);
             try
             {
-                foreach (JObject j in (JArray)argObj["sorts"])
+                foreach (JObject j in (JArray)argObj["sorts"] ?? new JArray())
                 {
-                    if (j["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(j["sortListId"]).Trim() == "1")
                     {
                         argObj["LB"] = j["sortId"].ToString();
                         string typeid = GetResultStrinFormSQL(this.GetTypeId(argObj["LB"].ToString()), sqlCmd_insertDrugInfo);
@@ -309,15 +309,15 @@ namespace StoreManager.PurchaseOrderProcess
 
 
                     }
-                    else if (j["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(j["sortListId"]).Trim() == "2")
                     {
                         argObj["JX"] = j["sortName"].ToString();
                     }
-                    else if (j["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(j["sortListId"]).Trim() == "3")
                     {
                         argObj["GSP"] = j["sortId"].ToString();
                     }
-                    else if (j["sortListId"].ToString().Trim() == "4")
+                    else if (Convert.ToString(j["sortListId"]).Trim() == "4")
                     {
                         argObj["yxq"] = j["sortName"].ToString();
                     }

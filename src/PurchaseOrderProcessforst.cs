@@ -420,21 +420,21 @@ namespace StoreManager.PurchaseOrderProcess
 
                 data["goInnerOrderId"] = "";
                 data["goOrderId"] = "";
-                foreach (JObject item in (JArray)data["sorts"])
+                foreach (JObject item in (JArray)data["sorts"] ?? new JArray())
                 {
-                    if (item["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(item["sortListId"]).Trim() == "1")
                     {
 
                         data["LB"] = item["sortId"].ToString();
 
                     }
-                    else if (item["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(item["sortListId"]).Trim() == "2")
                     {
 
                         data["JXMC"] = item["sortName"].ToString();
 
                     }
-                    else if (item["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(item["sortListId"]).Trim() == "3")
                     {
 
                         data["JLDW"] = item["sortName"].ToString();

@@ -95,8 +95,8 @@ namespace StoreManager.PurchaseOrderProcess
 
 
                 smbid1 = getNewSmpId(sqlCmd);
-                debugLog.displayLog("取到的收货单号：" + this.pchPlanSheetId);
-                this.OperationRecord += "  取到的收货单号：" + this.pchTransSheetId;
+                debugLog.displayLog("取到的收货单号：" + this.pchShtSheetId);
+                this.OperationRecord += "  取到的收货单号：" + this.pchShtSheetId;
 
             }
             catch (Exception ex)
@@ -278,7 +278,7 @@ namespace StoreManager.PurchaseOrderProcess
 
                 if (!string.IsNullOrEmpty(sqlUpateOtherItem))
                 {
-                    sqlRunningUOtherItem = JsonProcess.replaceStr(sqlRunningUOtherItem, jOrder, null, "进货管理 其它明细更新");
+                    sqlRunningUOtherItem = JsonProcess.replaceStr(sqlRunningUOtherItem, jOrder, jDetail, "进货管理 其它明细更新");
                     sqlCmd.CommandText = sqlRunningUOtherItem;
                     try
                     {
@@ -317,7 +317,7 @@ namespace StoreManager.PurchaseOrderProcess
                 this.pchPlanSheetId = getNewSheetIdByProcedureForYaoYiTongNew("511", sqlCmd, debugLog);
 
                 debugLog.displayLog("取到的收货单号：" + this.pchPlanSheetId);
-                this.OperationRecord += "  取到的收货单号：" + this.pchTransSheetId;
+                this.OperationRecord += "  取到的收货单号：" + this.pchPlanSheetId;
 
             }
             catch (Exception ex)

@@ -147,17 +147,17 @@ namespace StoreManager.PurchaseOrderProcess
 
             try
             {
-                foreach (JObject sortItem in (JArray)jOrder["sorts"])
+                foreach (JObject sortItem in (JArray)jOrder["sorts"] ?? new JArray())
                 {
-                    if (sortItem["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(sortItem["sortListId"]).Trim() == "1")
                     {
                         jOrder["LB"] = sortItem["sortId"].ToString();
                     }
-                    else if (sortItem["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(sortItem["sortListId"]).Trim() == "2")
                     {
                         jOrder["HS"] = sortItem["sortId"].ToString();
                     }
-                    else if (sortItem["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(sortItem["sortListId"]).Trim() == "3")
                     {
                         jOrder["JX"] = sortItem["sortName"].ToString();
                     }

@@ -154,23 +154,23 @@ namespace StoreManager.PurchaseOrderProcess
 
             try
             {
-                foreach (JObject sortInfo in (JArray)jObj["sorts"])
+                foreach (JObject sortInfo in (JArray)jObj["sorts"] ?? new JArray())
                 {
-                    if (sortInfo["sortListId"].ToString().Trim() == "1")
+                    if (Convert.ToString(sortInfo["sortListId"]).Trim() == "1")
                     {
                         jObj["LB"] = sortInfo["sortId"].ToString();
                     }
-                    else if (sortInfo["sortListId"].ToString().Trim() == "2")
+                    else if (Convert.ToString(sortInfo["sortListId"]).Trim() == "2")
                     {
                         jObj["HS"] = sortInfo["sortId"].ToString();
                     }
-                    else if (sortInfo["sortListId"].ToString().Trim() == "3")
+                    else if (Convert.ToString(sortInfo["sortListId"]).Trim() == "3")
                     {
                         jObj["JX"] = sortInfo["sortName"].ToString();
                     }
                 }
 
-                if (jObj["sorts"] != null || !(jObj["sorts"] is JArray))
+                if (jObj["sorts"] != null && jObj["sorts"] is JArray)
                 {
                     JArray sortsArray = jObj["sorts"] as JArray;
                     for (int i = 0, size = sortsArray.Count; i < size; i++)
@@ -292,7 +292,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (string.IsNullOrEmpty(strSerialOrder))
                     {
                         strSerialOrder = machineNum + "0000000";
-                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 7, {0} )", Int32.Parse(strSerialOrder) + 1);
+                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 7, {0} )", Int64.Parse(strSerialOrder) + 1);
                         dbc.CommandText = strSerialOrderset;
                         dbc.ExecuteNonQuery();
                     }
@@ -309,7 +309,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (string.IsNullOrEmpty(strSerialOrder))
                     {
                         strSerialOrder = machineNum + "0000000";
-                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", Int32.Parse(strSerialOrder) + 1);
+                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 1, {0} )", Int64.Parse(strSerialOrder) + 1);
                         dbc.CommandText = strSerialOrderset;
                         dbc.ExecuteNonQuery();
                     }
@@ -326,7 +326,7 @@ namespace StoreManager.PurchaseOrderProcess
                     if (string.IsNullOrEmpty(strSerialOrder))
                     {
                         strSerialOrder = machineNum + "0000000";
-                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 2, {0} )", Int32.Parse(strSerialOrder) + 1);
+                        string strSerialOrderset = string.Format("INSERT dbo.t_sys_bill( sb, js# )VALUES  ( 2, {0} )", Int64.Parse(strSerialOrder) + 1);
                         dbc.CommandText = strSerialOrderset;
                         dbc.ExecuteNonQuery();
                     }
