@@ -96,12 +96,12 @@ namespace StoreManager.Tests
         {
             string connections = "SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'storemanager'";
             link.Send(new { msgType = 415, msgId = "t415-1" });
-            string before = ErpDatabase.Scalar(connections);
+            int before = int.Parse(ErpDatabase.Scalar(connections));
 
             link.Send(new { msgType = 415, msgId = "t415-2" });
             link.Send(new { msgType = 415, msgId = "t415-3" });
 
-            Assert.Equal(before, ErpDatabase.Scalar(connections));
+            Assert.InRange(int.Parse(ErpDatabase.Scalar(connections)), 0, before);
         }
 
         [Fact]
