@@ -186,7 +186,10 @@ namespace StoreManager
                 }
                 SqlProcessor.uploadStoreErrorLog("获取升级版本信息出现异常：" + ex.Message, "startWorkForUpdate");
             }
-            UPDATE_NEW = updateNew;
+            if (isUpdateByHand == true)
+            {
+                UPDATE_NEW = updateNew;
+            }
 
             return isExistUpdateFile;
         }
