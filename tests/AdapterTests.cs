@@ -16,29 +16,18 @@ namespace StoreManager.Tests
             ErpDatabase.Use();
         }
 
-        private static int Execute(string sql)
-        {
-            IDbConnection sqlConn = null;
-            IDbCommand sqlCmd = null;
-            SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
-            using (sqlConn)
-            {
-                return SqlProcessor.ExecuteCommd(sql, sqlCmd);
-            }
-        }
-
         [Fact]
         public void PlanNumberStartsTheDayAtOneAndCountsOnWithTheDate()
         {
             string today = DateTime.Now.ToString("yyMMdd");
             string billNoSql = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
             SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail = "";
-            Execute("DROP TABLE IF EXISTS DAO1; CREATE TABLE DAO1 (DAO12 VARCHAR(20))");
+            ErpDatabase.Execute("DROP TABLE IF EXISTS DAO1; CREATE TABLE DAO1 (DAO12 VARCHAR(20))");
             try
             {
                 JObject first = new JObject();
                 new PurchaseOrderProcessforqj().BeforePchPlan(null, null, ref first, new Log(null));
-                Execute("INSERT INTO DAO1 VALUES ('YD" + today + "0003')");
+                ErpDatabase.Execute("INSERT INTO DAO1 VALUES ('YD" + today + "0003')");
                 JObject next = new JObject();
                 new PurchaseOrderProcessforqj().BeforePchPlan(null, null, ref next, new Log(null));
 
@@ -49,7 +38,7 @@ namespace StoreManager.Tests
             finally
             {
                 SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail = billNoSql;
-                Execute("DROP TABLE DAO1");
+                ErpDatabase.Execute("DROP TABLE DAO1");
             }
         }
 
@@ -80,7 +69,7 @@ namespace StoreManager.Tests
                 SysConfigRequest.Instance.SqlStrForInsertPchTransOrder = insertOrder;
                 SysConfigRequest.Instance.SqlStrForInsertPchTransDetail = insertDetail;
                 SysConfigRequest.Instance.SqlStrForUpdatePchTransDetail = updateDetail;
-                Execute("DELETE FROM pchtrans WHERE OrderId = 9101");
+                ErpDatabase.Execute("DELETE FROM pchtrans WHERE OrderId = 9101");
             }
         }
     }

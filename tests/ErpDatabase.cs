@@ -14,6 +14,17 @@ namespace StoreManager.Tests
             Global.setDrugStoreID((int)SysConfigManager.Instance.SysConfigData["drugStoreId"]);
         }
 
+        public static int Execute(string sql)
+        {
+            IDbConnection sqlConn = null;
+            IDbCommand sqlCmd = null;
+            SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
+            using (sqlConn)
+            {
+                return SqlProcessor.ExecuteCommd(sql, sqlCmd);
+            }
+        }
+
         public static string Scalar(string sql)
         {
             DataTable table = SqlProcessor.readDataSetDataFromDB(sql).Tables[0];

@@ -11,15 +11,11 @@ namespace StoreManager.Tests
         public RemoteOrderTests(BackEndLink link)
         {
             this.link = link;
-            IDbConnection sqlConn = null;
-            IDbCommand sqlCmd = null;
-            SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
-            SqlProcessor.ExecuteCommd("DELETE FROM pchplan WHERE OrderId >= 9000; DELETE FROM pchplan_item WHERE PlanNo LIKE 'JH9%';"
+            ErpDatabase.Execute("DELETE FROM pchplan WHERE OrderId >= 9000; DELETE FROM pchplan_item WHERE PlanNo LIKE 'JH9%';"
                 + "DELETE FROM pchord WHERE OrderId >= 9000; DELETE FROM pchord_item WHERE OrdNo LIKE 'CG9%';"
                 + "DELETE FROM pchtrans WHERE OrderId >= 9000; DELETE FROM pchtrans_item WHERE OrderId >= 9000;"
                 + "DELETE FROM pchcheck WHERE OrderId >= 9000; DELETE FROM pchcheck_item WHERE OrderId >= 9000;"
-                + "DELETE FROM bsgoods WHERE GoodsName = '测试药品'", sqlCmd);
-            sqlConn.Close();
+                + "DELETE FROM bsgoods WHERE GoodsName = '测试药品'");
         }
 
         private static object StockIn(params object[] orders)
@@ -121,8 +117,15 @@ namespace StoreManager.Tests
         {
             string updatePrice = SysConfigRequest.Instance.SqlforUpdateDrugPrice;
             SysConfigRequest.Instance.SqlforUpdateDrugPrice = updatePrice + "; SELECT NoSuchColumn FROM bsgoods";
-            JObject answer = link.Send(new { msgType = 417, msgId = "t417-3", data = new { drugCode = "100002", price = 99 } });
-            SysConfigRequest.Instance.SqlforUpdateDrugPrice = updatePrice;
+            JObject answer;
+            try
+            {
+                answer = link.Send(new { msgType = 417, msgId = "t417-3", data = new { drugCode = "100002", price = 99 } });
+            }
+            finally
+            {
+                SysConfigRequest.Instance.SqlforUpdateDrugPrice = updatePrice;
+            }
             IDbConnection sqlConn = null;
             IDbCommand sqlCmd = null;
             SqlProcessor.getSqlConForOrderSync(ref sqlConn, ref sqlCmd);
