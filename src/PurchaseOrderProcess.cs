@@ -512,7 +512,7 @@ namespace StoreManager.PurchaseOrderProcess
             String sqlDetailForSql = sqlDetail;
             String sqlUpdateForSql = sqlUpdate;
             string sqlDetailUpdateForSql = sqlDetailUpdate;
-            int order = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int recordNumber = 0;
             int retRowUpdate = 0;
             if (!string.IsNullOrEmpty(sql))
@@ -552,7 +552,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception ex)
                 {
                     debugLog.displayLog("插入收货汇总表时出现异常", "");
-                    debugLog.displayLog(("异常订单号为：" + order), "");
+                    debugLog.displayLog(("异常订单号为：" + orderId), "");
                     throw new Exception("插入收货汇总表时出现异常 具体是：" + ex.Message + "当前执行的sql是：" + sqlForSql);
                 }
                 sqlForSql = sql;
@@ -596,7 +596,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (Exception ex)
                     {
                         debugLog.displayLog("插入收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + order + "及药品编码=" + drugCode + "处", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                         throw new Exception("插入收货明细表时出现异常 具体是：" + ex.Message + "当前执行的sql是：" + sqlDetailForSql);
                     }
                     sqlDetailForSql = sqlDetail;
@@ -637,7 +637,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (Exception ex)
                     {
                         debugLog.displayLog("更新收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + order + "及药品编码=" + drugCode + "处", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                         throw new Exception("更新收货明细表时出现异常 具体是：" + ex.Message + "当前执行的sql是：" + sqlDetailUpdateForSql);
                     }
                     sqlDetailUpdateForSql = sqlDetailUpdate;
@@ -678,7 +678,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception ex)
                 {
                     debugLog.displayLog("更新收货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + order, "");
+                    debugLog.displayLog("异常订单号为：" + orderId, "");
                     throw new Exception("更新收货汇总表时出现异常 具体是：" + ex.Message + "当前执行的sql是：" + sqlUpdateForSql);
                 }
                 sqlUpdateForSql = sqlUpdate;

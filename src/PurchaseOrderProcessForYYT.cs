@@ -228,7 +228,7 @@ namespace StoreManager.PurchaseOrderProcess
             JToken details = jOrder["details"];
 
 
-            decimal totalqty = default(decimal);
+            decimal totalqty = 0;
             foreach (JObject info in details)
             {
                 totalqty += decimal.Parse(info["qty"].ToString());

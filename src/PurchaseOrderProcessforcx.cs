@@ -75,7 +75,7 @@ namespace StoreManager.PurchaseOrderProcess
             string isqlstrfordetails_bak = isqlstrfordetails;
             string usqlstr_bak = usqlstr;
             string usqlstrfordetails_bak = usqlstrfordetails;
-            int capHand = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int iOrderFullExCnt = 0;
 
 
@@ -92,7 +92,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception e)
                 {
                     debugLog.displayLog("插入收货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + capHand, "");
+                    debugLog.displayLog("异常订单号为：" + orderId, "");
                     throw new Exception("插入收货汇总表时出现异常 具体是：" + e.Message + "当前执行的sql是：" + isqlstr);
                 }
                 isqlstr = isqlstr_bak;
@@ -120,7 +120,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (Exception e)
                     {
                         debugLog.displayLog("插入收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + capHand + "及药品编码=" + drugCode + "处", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                        
                         throw new Exception("插入收货明细表时出现异常 具体是：" + e.Message + "当前执行的sql是：" + isqlstrfordetails);
                     }
@@ -138,7 +138,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (Exception e)
                     {
                         debugLog.displayLog("更新收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + capHand + "及药品编码=" + drugCode + "处", "");
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                       
                         throw new Exception("更新收货明细表时出现异常 具体是：" + e.Message + "当前执行的sql是：" + usqlstrfordetails);
                     }
@@ -161,7 +161,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception e)
                 {
                     debugLog.displayLog("更新收货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + capHand, "");
+                    debugLog.displayLog("异常订单号为：" + orderId, "");
                     throw new Exception("更新收货汇总表时出现异常 具体是：" + e.Message + "当前执行的sql是：" + usqlstr);
                 }
                 usqlstr = usqlstr_bak;

@@ -543,7 +543,7 @@ namespace StoreManager.PurchaseOrderProcess
                 //获取用户类型
                 long opRec;
                 long.TryParse(opId, out opRec);
-                string strTypeId = GetResultStrinFormSQL(string.Format("SELECT typeId from employee  where rec={0}", opRec)).ToString();
+                string strTypeId = GetResultStrinFormSQL(string.Format("SELECT typeId from employee  where rec={0}", opRec));
                 //获取POSID，暂时用第一行数据
                 string strPosId = GetResultStrinFormSQL("SELECT Top 1 PosId from posinfo");
                 myConn = new SqlConnection(Global.getSqlConnString().Replace("Provider=SQLOLEDB;", ""));
@@ -606,7 +606,7 @@ namespace StoreManager.PurchaseOrderProcess
             try
             {
                 string getMaxNoSql = @"SELECT MAX(CONVERT(INT,SUBSTRING(BillCode,3,LEN(BillCode)-2)+1))  from   BillIndex  where   billtype = 34  AND BillCode LIKE 'JH%' and  ISNUMERIC(replace(BillCode,'JH',''))=1  and    convert(bigint,replace(BillCode,'JH',''))<10000000";
-                string maxSheetNo = GetResultStrinFormSQL(getMaxNoSql).ToString();
+                string maxSheetNo = GetResultStrinFormSQL(getMaxNoSql);
                 debugLog.displayLog(maxSheetNo, "");
                 if (!String.IsNullOrEmpty(maxSheetNo))
                 {

@@ -60,7 +60,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlStrForUpdatePchShtDetail = tmpSqlStrForUpdatePchShtDetail;
             string sqlStrForUpdatePchShtOtherItem = tmpSqlStrForUpdatePchShtOtherItem;
 
-            int num = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
 
 
             sqlStr = JsonProcess.replaceStr(sqlStr, jOrder, null, "进货管理 汇总插入");
@@ -76,7 +76,7 @@ namespace StoreManager.PurchaseOrderProcess
             catch (Exception e)
             {
                 debugLog.displayLog("插入进货汇总表时出现异常", "");
-                debugLog.displayLog("异常订单号为：" + num, "");
+                debugLog.displayLog("异常订单号为：" + orderId, "");
                 throw e;
             }
 
@@ -119,7 +119,7 @@ namespace StoreManager.PurchaseOrderProcess
                         catch (Exception e)
                         {
                             debugLog.displayLog("插入进货明细表时出现异常", "");
-                            debugLog.displayLog("异常发生在 订单号=" + num + "及药品编码=" + drugCode + "处", "");
+                            debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                             throw e;
                         }
 
@@ -139,7 +139,7 @@ namespace StoreManager.PurchaseOrderProcess
                         catch (Exception e)
                         {
                             debugLog.displayLog("插入进货其它明细表时出现异常", "");
-                            debugLog.displayLog("异常发生在 订单号=" + num + "及药品编码=" + drugCode + "处", "");
+                            debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                             throw e;
                         }
 
@@ -159,7 +159,7 @@ namespace StoreManager.PurchaseOrderProcess
                         catch (Exception e)
                         {
                             debugLog.displayLog("更新进货明细表时出现异常", "");
-                            debugLog.displayLog("异常发生在 订单号=" + num + "及药品编码=" + drugCode + "处", "");
+                            debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                             throw e;
                         }
 
@@ -178,7 +178,7 @@ namespace StoreManager.PurchaseOrderProcess
                         catch (Exception e)
                         {
                             debugLog.displayLog("更新进货明细表时出现异常", "");
-                            debugLog.displayLog("异常发生在 订单号=" + num + "及药品编码=" + drugCode + "处", "");
+                            debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码=" + drugCode + "处", "");
                             throw e;
                         }
 
@@ -200,7 +200,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (Exception e)
                 {
                     debugLog.displayLog("更新进货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + num, "");
+                    debugLog.displayLog("异常订单号为：" + orderId, "");
                     throw e;
                 }
 
@@ -532,7 +532,7 @@ namespace StoreManager.PurchaseOrderProcess
             System.Data.SqlClient.SqlConnection sqlCon = null;
             try
             {
-                string typeId = GetResultStrinFormSQL(string.Format("SELECT typeId from employee  where rec={0}", long.Parse(opId))).ToString();
+                string typeId = GetResultStrinFormSQL(string.Format("SELECT typeId from employee  where rec={0}", long.Parse(opId)));
                 string posId = GetResultStrinFormSQL("SELECT Top 1 PosId from posinfo");
                 sqlCon = new System.Data.SqlClient.SqlConnection(Global.getSqlConnString().Replace("Provider=SQLOLEDB;", ""));
                 System.Data.SqlClient.SqlCommand sqlCmd = new System.Data.SqlClient.SqlCommand();
@@ -601,7 +601,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlStr = "Select MAX(CONVERT(INT,SUBSTRING(BillCode,3,LEN(BillCode)-2)+1))  from   BillIndex  where   billtype = 34  AND BillCode LIKE 'JH%'";
             try
             {
-                string tmpCode = GetResultStrinFormSQL(sqlStr).ToString();
+                string tmpCode = GetResultStrinFormSQL(sqlStr);
                 debugLog.displayLog(tmpCode, "");
                 if (!String.IsNullOrEmpty(tmpCode))
                 {

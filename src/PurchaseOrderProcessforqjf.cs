@@ -38,7 +38,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlstrTU3 = sqlStrForUpdatePchShtOtherItem;
 
             int result2 = 0;
-            int zt = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             if (!string.IsNullOrEmpty(sqlStrForInsertPchShtOrder))
             {
                 sqlstrT = JsonProcess.replaceStr(sqlstrT, jOrder, null, "进货管理 汇总插入");
@@ -49,7 +49,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("插入进货汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("插入进货汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrT);
                 }
@@ -71,7 +71,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入进货明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("插入进货明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrT2);
@@ -90,7 +90,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入进货其它明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("插入进货其它明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrT3);
@@ -109,7 +109,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新进货明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("更新进货明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrTU2);
@@ -128,7 +128,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新进货其它明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("更新进货其它明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrTU3);
@@ -147,7 +147,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("更新进货汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("更新进货汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrTU);
                 }
@@ -184,7 +184,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlstrTU2 = sqlStrForUpdatePchPlanDetail;
             string sqlstrTU3 = sqlStrForUpdatePchPlanTotalItem;
 
-            int zt = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int result2 = 0;
             if (!string.IsNullOrEmpty(sqlStrForInsertPchPlanOrder))
             {
@@ -196,7 +196,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("插入采购计划汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     debugLog.displayLog("异常语句为：" + sqlstrT, "[异常]");
                     throw new System.Exception("插入采购计划汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrT);
@@ -219,7 +219,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入采购计划明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         debugLog.displayLog("异常语句为：" + sqlstrT2, "[异常]");
                         throw new System.Exception("插入采购计划明细表时出现异常 具体是："
@@ -239,7 +239,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入采购计划明细汇总表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         debugLog.displayLog("异常语句为：" + sqlstrT3, "[异常]");
                         throw new System.Exception("插入采购计划明细汇总表时出现异常 具体是："
@@ -260,7 +260,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新采购计划明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         debugLog.displayLog("异常语句为：" + sqlstrTU2, "[异常]");
                         throw new System.Exception("更新采购计划明细表时出现异常 具体是："
@@ -280,7 +280,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新采购计划明细汇总表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         debugLog.displayLog("异常语句为：" + sqlstrTU3, "[异常]");
                         throw new System.Exception("更新采购计划明细汇总表时出现异常 具体是："
@@ -299,7 +299,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("更新采购计划汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     debugLog.displayLog("异常语句为：" + sqlstrTU, "[异常]");
                     throw new System.Exception("更新采购计划汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrTU);
@@ -331,7 +331,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlstrTU2 = sqlStrForUpdatePchOrdTmpDetail;
 
 
-            int zt = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int result2 = 0;
             if (!string.IsNullOrEmpty(sqlStrForInsertPchOrdTmpOrder))
             {
@@ -343,7 +343,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("插入采购记录汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("插入采购记录汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrT);
                 }
@@ -365,7 +365,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入采购记录明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("插入采购记录明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrT2);
@@ -385,7 +385,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新采购记录明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("更新采购记录明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrTU2);
@@ -404,7 +404,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("更新采购记录汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("更新采购记录汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrTU);
                 }

@@ -42,7 +42,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlstrTU2 = sqlStrForUpdatePchOrdTmpDetail;
 
 
-            int zt = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int result2 = 0;
             int flag_j = 0;
             if (!string.IsNullOrEmpty(sqlStrForInsertPchOrdTmpOrder))
@@ -56,7 +56,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("插入采购记录汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("插入采购记录汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrT);
                 }
@@ -77,7 +77,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入采购记录明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("插入采购记录明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrT2);
@@ -96,7 +96,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新采购记录明细表时出现异常", "[异常]");
-                        debugLog.displayLog("异常发生在 订单号=" + zt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "[异常]");
                         throw new System.Exception("更新采购记录明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrTU2);
@@ -114,7 +114,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("更新采购记录汇总表时出现异常", "[异常]");
-                    debugLog.displayLog("异常订单号为：" + zt.ToString(), "[异常]");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "[异常]");
                     throw new System.Exception("更新采购记录汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrTU);
                 }
@@ -159,7 +159,7 @@ namespace StoreManager.PurchaseOrderProcess
             string sqlstrTU2 = sqlStrForUpdatePchTransDetail;
 
             int result2 = 0;
-            int zrt = (int)jOrder["orderId"];
+            int orderId = (int)jOrder["orderId"];
             int resflag = 0;
             if (!string.IsNullOrEmpty(sqlStrForInsertPchTransOrder))
             {
@@ -195,7 +195,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("插入收货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + zrt.ToString(), "");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "");
                     throw new System.Exception("插入收货汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrT);
                 }
@@ -241,7 +241,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("插入收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + zrt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                        + DrugCode + "处", "");
                         throw new System.Exception("插入收货明细表时出现异常 具体是："
                                            + ex.Message + "当前执行的sql是：" + sqlstrT2);
@@ -283,7 +283,7 @@ namespace StoreManager.PurchaseOrderProcess
                     catch (System.Exception ex)
                     {
                         debugLog.displayLog("更新收货明细表时出现异常", "");
-                        debugLog.displayLog("异常发生在 订单号=" + zrt + "及药品编码="
+                        debugLog.displayLog("异常发生在 订单号=" + orderId + "及药品编码="
                                         + DrugCode + "处", "");
                         throw new System.Exception("更新收货明细表时出现异常 具体是："
                                             + ex.Message + "当前执行的sql是：" + sqlstrTU2);
@@ -324,7 +324,7 @@ namespace StoreManager.PurchaseOrderProcess
                 catch (System.Exception ex)
                 {
                     debugLog.displayLog("更新收货汇总表时出现异常", "");
-                    debugLog.displayLog("异常订单号为：" + zrt.ToString(), "");
+                    debugLog.displayLog("异常订单号为：" + orderId.ToString(), "");
                     throw new System.Exception("更新收货汇总表时出现异常 具体是："
                                 + ex.Message + "当前执行的sql是：" + sqlstrTU);
                 }

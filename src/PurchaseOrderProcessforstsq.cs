@@ -57,11 +57,11 @@ namespace StoreManager.PurchaseOrderProcess
                 string leftpart = GetResultStrinFormSQL(
                    "select  RIGHT(CONVERT(varchar(100),getdate(),112),6) +'0000'+ case when COUNT(*)>0 then SUBSTRING(MAX(ID),11,2) else '13' end as leftpart from RKD_ZB"
 
-                    , sqlCmd).ToString();
+                    , sqlCmd);
 
 
                 string num = GetResultStrinFormSQL(
-                    "select  case when COUNT(*)>0  then  max(LSH)+1 else 1 end as num from  GG_LSH where DJLX ='RKD' and  RQ = CONVERT(varchar(100),getdate(),112)", sqlCmd).ToString();
+                    "select  case when COUNT(*)>0  then  max(LSH)+1 else 1 end as num from  GG_LSH where DJLX ='RKD' and  RQ = CONVERT(varchar(100),getdate(),112)", sqlCmd);
 
                 string result = "";
                 if (!string.IsNullOrEmpty(num))

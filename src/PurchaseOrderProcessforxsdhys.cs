@@ -401,9 +401,9 @@ namespace StoreManager.PurchaseOrderProcess
                             {
                                 adapter_emp.Fill(dt);
                             }
-                            foreach (object row in dt.Rows)
+                            foreach (DataRow row in dt.Rows)
                             {
-                                if (((DataRow)(row))[0].ToString().Equals("1"))
+                                if (row[0].ToString().Equals("1"))
                                 {
                                     storeDBTable.Add(TableName); //获取所有带retail的数据库表 
                                 }
