@@ -781,7 +781,7 @@ namespace StoreManager.PurchaseOrderProcess
 
             debugLog.displayLog("药品首营开始查重", "");
             JObject jParams = (JObject)requstObj["data"];// 获得线上订单信息对象 由于订单对象中的关键字会重复，为暂时区分，需要更改订单对象中重复的关键字。
-            Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展对象，略。
+            Dictionary<String, Object> extObj = new Dictionary<string, object>();
             extObj["drugCode"] = jParams["drugCode"].ToString();
 
 
@@ -936,8 +936,6 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 result = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
-                Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展对象，略。
-                extObj["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return result;
             }
@@ -1023,8 +1021,6 @@ namespace StoreManager.PurchaseOrderProcess
                 result = false;
                 string msg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(msg, "");
-                Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展对象，略。
-                extObj["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return result;
 
@@ -1037,10 +1033,8 @@ namespace StoreManager.PurchaseOrderProcess
                 if (String.IsNullOrWhiteSpace(sql))
                 {
                     result = false;
-                    string msg = string.Format("新建首营获取的商品编码sql为空", new object[0]);
+                    string msg = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(msg, "");
-                    Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展段，略。
-                    extObj["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return result;
                 }
@@ -1058,10 +1052,8 @@ namespace StoreManager.PurchaseOrderProcess
                 if (jParams["drugCode"] == null || jParams["drugCode"].ToString().Equals(""))
                 {
                     result = false;
-                    string msg = string.Format("新建首营获取的商品编码为空", new object[0]);
+                    string msg = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(msg, "");
-                    Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展段，略。
-                    extObj["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                     return result;
                 }
@@ -1074,8 +1066,6 @@ namespace StoreManager.PurchaseOrderProcess
                 result = false;
                 string msg = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(msg, "");
-                Dictionary<String, Object> extObj = new Dictionary<string, object>(); // 扩展段，略。
-                extObj["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(msg, "proRemoteOrder");
                 return result;
 

@@ -130,7 +130,7 @@ namespace StoreManager.PurchaseOrderProcess
                 if (string.IsNullOrWhiteSpace(sqlDrugCode))
                 {
                     retSuccess = false;
-                    string strErr = string.Format("新建首营获取的商品编码sql为空", new object[] { });
+                    string strErr = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(strErr, "");
                     Dictionary<string, object> data = new Dictionary<string, object>();
                     data["drugCode"] = "";//药品编码--药品首营用
@@ -150,7 +150,7 @@ namespace StoreManager.PurchaseOrderProcess
                 if ((dataRow["drugCode"] == null || dataRow["drugCode"].ToString().Equals("")))
                 {
                     retSuccess = false;
-                    string strErr = string.Format("新建首营获取的商品编码为空", new object[] { });
+                    string strErr = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(strErr, "");
                     Dictionary<string, object> data = new Dictionary<string, object>();
                     data["drugCode"] = "";//药品编码--药品首营用

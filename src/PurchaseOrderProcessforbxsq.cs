@@ -85,8 +85,6 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 retSuccess = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
-                Dictionary<string, object> data = new Dictionary<string, object>();
-                data["drugCode"] = "";//药品编码--药品首营用
               
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return retSuccess;
@@ -135,8 +133,6 @@ namespace StoreManager.PurchaseOrderProcess
                 retSuccess = false;
                 string strErr = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(strErr, "");
-                Dictionary<string, object> data = new Dictionary<string, object>();
-                data["drugCode"] = "";//药品编码--药品首营用
                
                 SqlProcessor.uploadStoreErrorLog(strErr, "proRemoteOrder");
                 return retSuccess;
@@ -154,10 +150,8 @@ namespace StoreManager.PurchaseOrderProcess
                 if (string.IsNullOrWhiteSpace(sqlDrugCode))
                 {
                     retSuccess = false;
-                    string strErr = string.Format("新建首营获取的商品编码sql为空", new object[] { });
+                    string strErr = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(strErr, "");
-                    Dictionary<string, object> data = new Dictionary<string, object>();
-                    data["drugCode"] = "";//药品编码--药品首营用
                     
                     SqlProcessor.uploadStoreErrorLog(strErr, "proRemoteOrder");
                     return retSuccess;
@@ -173,10 +167,8 @@ namespace StoreManager.PurchaseOrderProcess
                 if ((dataRow["drugCode"] == null || dataRow["drugCode"].ToString().Equals("")))
                 {
                     retSuccess = false;
-                    string strErr = string.Format("新建首营获取的商品编码为空", new object[] { });
+                    string strErr = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(strErr, "");
-                    Dictionary<string, object> data = new Dictionary<string, object>();
-                    data["drugCode"] = "";//药品编码--药品首营用
                    
                     SqlProcessor.uploadStoreErrorLog(strErr, "proRemoteOrder");
                     return retSuccess;
@@ -189,8 +181,6 @@ namespace StoreManager.PurchaseOrderProcess
                 retSuccess = false;
                 string strErr = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(strErr, "");
-                Dictionary<string, object> data = new Dictionary<string, object>();
-                data["drugCode"] = "";//药品编码--药品首营用
                 
                 SqlProcessor.uploadStoreErrorLog(strErr, "proRemoteOrder");
                 return retSuccess;

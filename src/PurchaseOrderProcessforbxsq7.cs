@@ -118,8 +118,6 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 ret = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空","");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return ret;
             }
@@ -176,8 +174,6 @@ namespace StoreManager.PurchaseOrderProcess
                 ret = false;
                 string errorMsg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", exp.Message.ToString());
                 debugLog.displayLog(errorMsg,"");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return ret;
             }
@@ -191,8 +187,6 @@ namespace StoreManager.PurchaseOrderProcess
                     ret = false;
                     string errorMsg = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(errorMsg,"");
-                    Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                    sendRetJson["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return ret;
                 }
@@ -209,8 +203,6 @@ namespace StoreManager.PurchaseOrderProcess
                     ret = false;
                     string errorMsg = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(errorMsg,"");
-                    Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                    sendRetJson["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return ret;
                 }
@@ -223,8 +215,6 @@ namespace StoreManager.PurchaseOrderProcess
                 ret = false;
                 string errorMsg = string.Format("新建首营获取的商品编码出错 错误为:{0}", exp.Message.ToString());
                 debugLog.displayLog(errorMsg,"");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return ret;
             }

@@ -47,8 +47,6 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 ret = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空","");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return ret;
             }
@@ -104,8 +102,6 @@ namespace StoreManager.PurchaseOrderProcess
                 ret = false;
                 string errorMsg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", exp.Message.ToString());
                 debugLog.displayLog(errorMsg,"");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return ret;
             }
@@ -118,8 +114,6 @@ namespace StoreManager.PurchaseOrderProcess
                     ret = false;
                     string errorMsg = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(errorMsg,"");
-                    Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                    sendRetJson["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return ret;
                 }
@@ -136,8 +130,6 @@ namespace StoreManager.PurchaseOrderProcess
                     ret = false;
                     string errorMsg = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(errorMsg,"");
-                    Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                    sendRetJson["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                     return ret;
                 }
@@ -149,8 +141,6 @@ namespace StoreManager.PurchaseOrderProcess
                 ret = false;
                 string errorMsg = string.Format("新建首营获取的商品编码出错 错误为:{0}", exp.Message.ToString());
                 debugLog.displayLog(errorMsg,"");
-                Dictionary<string, Object> sendRetJson = new Dictionary<string, Object>();
-                sendRetJson["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errorMsg, "proRemoteOrder");
                 return ret;
             }

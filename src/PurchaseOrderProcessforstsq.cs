@@ -395,8 +395,6 @@ namespace StoreManager.PurchaseOrderProcess
                 needReturn = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "");
 
-                Dictionary<string, Object> dic = new Dictionary<string, Object>();
-                dic["drugCode"] = "";
 
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return needReturn;
@@ -486,8 +484,6 @@ namespace StoreManager.PurchaseOrderProcess
                 needReturn = false;
                 String errorString = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", e.Message.ToString());
                 debugLog.displayLog(errorString, "");
-                Dictionary<string, Object> dic = new Dictionary<string, Object>();
-                dic["drugCode"] = "";
 
                 SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
                 return needReturn;
@@ -542,8 +538,6 @@ namespace StoreManager.PurchaseOrderProcess
                     needReturn = false;
                     String errorString = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(errorString, "");
-                    Dictionary<string, Object> dic = new Dictionary<string, Object>();
-                    dic["drugCode"] = "";
 
                     SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
                     return needReturn;
@@ -565,8 +559,6 @@ namespace StoreManager.PurchaseOrderProcess
                 needReturn = false;
                 String errorString = string.Format("新建首营获取的商品编码出错 错误为:{0}", e.Message.ToString());
                 debugLog.displayLog(errorString, "");
-                Dictionary<string, Object> dic = new Dictionary<string, Object>();
-                dic["drugCode"] = "";
 
                 SqlProcessor.uploadStoreErrorLog(errorString, "proRemoteOrder");
                 return needReturn;

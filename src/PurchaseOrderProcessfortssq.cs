@@ -25,8 +25,6 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 bInitDrugInfo = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "[异常]");
-                Dictionary<string, object> logInfo = new Dictionary<string, object>();
-                logInfo["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return bInitDrugInfo;
             }
@@ -57,8 +55,6 @@ namespace StoreManager.PurchaseOrderProcess
                 bInitDrugInfo = false;
                 string errMsg = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", exc.Message.ToString());
                 debugLog.displayLog(errMsg, "[异常]");
-                Dictionary<string, object> logInfo = new Dictionary<string, object>();
-                logInfo["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errMsg, "proRemoteOrder");
                 return bInitDrugInfo;
             }
@@ -71,8 +67,6 @@ namespace StoreManager.PurchaseOrderProcess
                     bInitDrugInfo = false;
                     var errMsg = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(errMsg, "[异常]");
-                    Dictionary<string, object> logInfo = new Dictionary<string, object>();
-                    logInfo["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errMsg, "proRemoteOrder");
                     return bInitDrugInfo;
                 }
@@ -90,8 +84,6 @@ namespace StoreManager.PurchaseOrderProcess
                     bInitDrugInfo = false;
                     var errMsg = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(errMsg, "");
-                    Dictionary<string, object> logInfo = new Dictionary<string, object>();
-                    logInfo["drugCode"] = "";
                     SqlProcessor.uploadStoreErrorLog(errMsg, "proRemoteOrder");
                     return bInitDrugInfo;
                 }
@@ -103,8 +95,6 @@ namespace StoreManager.PurchaseOrderProcess
                 bInitDrugInfo = false;
                 var errMsg = string.Format("新建首营获取的商品编码出错 错误为:{0}", exc.Message.ToString());
                 debugLog.displayLog(errMsg, "");
-                Dictionary<string, object> logInfo = new Dictionary<string, object>();
-                logInfo["drugCode"] = "";
                 SqlProcessor.uploadStoreErrorLog(errMsg, "proRemoteOrder");
                 return bInitDrugInfo;
             }

@@ -876,8 +876,6 @@ namespace StoreManager.PurchaseOrderProcess
             {//服务端返回空
                 result = false;
                 debugLog.displayLog("socket收到的药品首营资料信息为空");
-                Dictionary<string, object> dp = new Dictionary<string, object>();
-                dp.Add("drugCode", "");
                 SqlProcessor.uploadStoreErrorLog(
                     "socket收到的药品首营资料信息为空", "proRemoteOrder");
                 return result;
@@ -952,8 +950,6 @@ namespace StoreManager.PurchaseOrderProcess
                 result = false;
                 string message = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", e.Message.ToString());
                 debugLog.displayLog(message);
-                Dictionary<string, object> dp = new Dictionary<string, object>();
-                dp.Add("drugCode", "");
                 SqlProcessor.uploadStoreErrorLog(
                     message, "proRemoteOrder");
                 return result;
@@ -972,8 +968,6 @@ namespace StoreManager.PurchaseOrderProcess
                     result = false;
                     string message = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(message);
-                    Dictionary<string, object> dp = new Dictionary<string, object>();
-                    dp.Add("drugCode", "");
                     SqlProcessor.uploadStoreErrorLog(
                         message, "proRemoteOrder");
                     return result;
@@ -991,8 +985,6 @@ namespace StoreManager.PurchaseOrderProcess
                     result = false;
                     string message = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(message);
-                    Dictionary<string, object> dp = new Dictionary<string, object>();
-                    dp.Add("drugCode", "");
                     SqlProcessor.uploadStoreErrorLog(
                         message, "proRemoteOrder");
                     return result;
@@ -1005,8 +997,6 @@ namespace StoreManager.PurchaseOrderProcess
                 result = false;
                 string message = string.Format("新建首营获取的商品编码出错 错误为:{0}", e.Message.ToString());
                 debugLog.displayLog(message);
-                Dictionary<string, object> dp = new Dictionary<string, object>();
-                dp.Add("drugCode", "");
                 SqlProcessor.uploadStoreErrorLog(
                     message, "proRemoteOrder");
                 return result;
