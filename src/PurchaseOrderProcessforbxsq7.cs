@@ -144,8 +144,8 @@ namespace StoreManager.PurchaseOrderProcess
                 if (storeRecJson["sorts"] != null && storeRecJson["sorts"] is JArray)
                 {
                     JArray sortJsons1 = storeRecJson["sorts"] as JArray;
-                    int count11 = sortJsons1.Count;
-                    for (int i = 0; i < count11; i++)
+                    int sortCount = sortJsons1.Count;
+                    for (int i = 0; i < sortCount; i++)
                     {
                         if (sortJsons1[i] == null)
                         {

@@ -442,7 +442,7 @@ namespace StoreManager.PurchaseOrderProcess
             sqlCmd_insertDrugInfo.Transaction = sqlTran;
             try
             {
-                string strSAISI = argObj["factory"].ToString().Trim();
+                string factory = argObj["factory"].ToString().Trim();
 
                 #region run
                 argObj["CS"] = "";//产地默认为空字符

@@ -145,10 +145,10 @@ namespace StoreManager.PurchaseOrderProcess
             string shtSheetId = jOrder["shtSheetId"].ToString();
 
 
-            int iiii = 0;
+            int rowCount = 0;
             int colIndex = 0;
 
-            if (iiii == 0)
+            if (rowCount == 0)
             {
                 string maxXH = GetResultStrinFormSQL("select CASE WHEN COUNT(*)>0 THEN MAX(XH) ELSE '1001' end   from RKD_MX", sqlCmd);
 
@@ -180,7 +180,7 @@ namespace StoreManager.PurchaseOrderProcess
 
                         try
                         {
-                            iiii = sqlCmd.ExecuteNonQuery();
+                            rowCount = sqlCmd.ExecuteNonQuery();
 
                         }
                         catch (Exception ee)
@@ -220,7 +220,7 @@ namespace StoreManager.PurchaseOrderProcess
                     sqlCmd.CommandText = localSqlStrForInsertPchShtOrder;
                     try
                     {
-                        iiii = sqlCmd.ExecuteNonQuery();
+                        rowCount = sqlCmd.ExecuteNonQuery();
                     }
                     catch (Exception ee)
                     {
@@ -235,7 +235,7 @@ namespace StoreManager.PurchaseOrderProcess
 
 
                 //三个参数都为空表示参数错误
-                if (iiii == 0)
+                if (rowCount == 0)
                 {
 
                     debugLog.displayLog("插入采购汇总表时出现异常", "");
@@ -260,7 +260,7 @@ namespace StoreManager.PurchaseOrderProcess
                     sqlCmd.CommandText = localSqlStrForInsertPchShtOtherItem;
                     try
                     {
-                        iiii = sqlCmd.ExecuteNonQuery();
+                        rowCount = sqlCmd.ExecuteNonQuery();
                     }
                     catch (Exception ee)
                     {
@@ -298,7 +298,7 @@ namespace StoreManager.PurchaseOrderProcess
                     sqlCmd.CommandText = localSqlStrForUpdatePchShtDetail;
                     try
                     {
-                        iiii = sqlCmd.ExecuteNonQuery();
+                        rowCount = sqlCmd.ExecuteNonQuery();
                     }
                     catch (Exception ee)
                     {
@@ -329,7 +329,7 @@ namespace StoreManager.PurchaseOrderProcess
                     sqlCmd.CommandText = localSqlStrForUpdatePchShtOtherItem;
                     try
                     {
-                        iiii = sqlCmd.ExecuteNonQuery();
+                        rowCount = sqlCmd.ExecuteNonQuery();
                     }
                     catch (Exception ee)
                     {
@@ -340,7 +340,7 @@ namespace StoreManager.PurchaseOrderProcess
                     }
 
 
-                    colIndex = iiii;
+                    colIndex = rowCount;
                     localSqlStrForUpdatePchShtOtherItem = tempSqlStrForUpdatePchShtOtherItem;
 
                 }
