@@ -21,7 +21,7 @@ namespace StoreManager.PurchaseOrderProcess
                 System.Threading.Thread.Sleep(1000);
                 pchPlanSheetId = getNewSheetIdByProcedureForCY("QH", sqlCmd, jOrder, debugLog);
                 debugLog.displayLog("取到的缺货单单号：" + pchPlanSheetId, "");
-                av = av + "  取到的缺货单单号：" + pchPlanSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的缺货单单号：" + pchPlanSheetId;
             }
             catch (Exception ex)
             {
@@ -30,7 +30,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchPlanSheetId.Equals(""))
             {
-                throw new Exception("取缺货单号出现异常,缺货单单号为空," + av);
+                throw new Exception("取缺货单号出现异常,缺货单单号为空," + fetchedSheetIds);
             }
 
             jOrder["SheetQHId"] = pchPlanSheetId;
@@ -39,7 +39,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchPlanSheetId = getNewSheetIdByProcedureForCY("PLA", sqlCmd, jOrder, debugLog);
                 debugLog.displayLog("取到的采购计划单号：" + pchPlanSheetId, "");
-                av = av + "  取到的采购计划单号：" + pchPlanSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的采购计划单号：" + pchPlanSheetId;
             }
             catch (Exception ex)
             {
@@ -48,7 +48,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchPlanSheetId.Equals(""))
             {
-                throw new Exception("取计划单号出现异常,计划单号为空," + av);
+                throw new Exception("取计划单号出现异常,计划单号为空," + fetchedSheetIds);
             }
 
             jOrder["SheetJHId"] = pchPlanSheetId;
@@ -204,7 +204,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchOrdTmpSheetId = getNewSheetIdByProcedureForCY("DH", sqlCmd, jOrder, debugLog);
                 debugLog.displayLog("取到的采购入库单号：" + pchOrdTmpSheetId, "");
-                av = av + "  取到的采购入库单号：" + pchOrdTmpSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的采购入库单号：" + pchOrdTmpSheetId;
             }
             catch (Exception ex)
             {
@@ -213,7 +213,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchOrdTmpSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + av);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + fetchedSheetIds);
             }
             jOrder["SheetCGDId"] = pchOrdTmpSheetId;
         }
@@ -320,7 +320,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchTransSheetId = getNewSheetIdByProcedureForCY("YS", sqlCmd, jOrder, debugLog);
                 debugLog.displayLog("取到的收货单号：" + pchTransSheetId, "");
-                av = av + "  取到的收货单号：" + pchTransSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的收货单号：" + pchTransSheetId;
             }
             catch (Exception ex)
             {
@@ -329,7 +329,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchTransSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + av);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + fetchedSheetIds);
             }
             jOrder["SheetYSId"] = pchTransSheetId;
         }

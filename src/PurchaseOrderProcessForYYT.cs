@@ -189,7 +189,7 @@ namespace StoreManager.PurchaseOrderProcess
                 pchShtSheetId = this.getNewSheetIdByProcedureForYaoYiTongNew("26", sqlCmd, debugLog);
                 smpid = this.getNewSmpId(sqlCmd, "");
                 debugLog.displayLog("取到的收货单号：" + pchShtSheetId, "");
-                this.av = this.av + "  取到的收货单号：" + pchShtSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchShtSheetId; ;
             }
             catch (Exception ex)
             {
@@ -199,7 +199,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchShtSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空,"+av);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空,"+fetchedSheetIds);
             }
 
 
@@ -408,7 +408,7 @@ namespace StoreManager.PurchaseOrderProcess
               
 
                 debugLog.displayLog("取到的收货单号：" + pchPlanSheetId, "");
-                this.av = this.av + "  取到的收货单号：" + pchPlanSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchPlanSheetId; ;
             }
             catch (Exception ex)
             {
@@ -418,7 +418,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchPlanSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + av);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + fetchedSheetIds);
             }
 
             jOrder["gspBillNumber1"] = pchPlanSheetId;
@@ -587,7 +587,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchOrdTmpSheetId = this.getNewSheetIdByProcedureForYaoYiTongNew("20", sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货单号：" + pchOrdTmpSheetId, "");
-                this.av = this.av + "  取到的收货单号：" + pchOrdTmpSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchOrdTmpSheetId; ;
             }
             catch (Exception ex)
             {
@@ -597,7 +597,7 @@ namespace StoreManager.PurchaseOrderProcess
             }
             if (pchOrdTmpSheetId.Equals(""))
             {
-                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + av);
+                throw new Exception("取采购入库单号出现异常,采购入库单号为空," + fetchedSheetIds);
             }
 
             jOrder["billnumber3"] = pchOrdTmpSheetId;

@@ -63,7 +63,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JR", ref jrInnerOrderId, ref jrOrderId, sqlConn, sqlCmd);
                 debugLog.displayLog("取到的收货管理新单号：" + jrInnerOrderId, "");
-                av = av + "  取到的收货管理新单号：" + jrInnerOrderId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的收货管理新单号：" + jrInnerOrderId;
             }
             catch (Exception error)
             {

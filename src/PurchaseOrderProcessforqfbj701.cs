@@ -28,7 +28,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchShtSheetId = getNewSheetIdByProcedureForQFBJ(jOrder["opId"].ToString(), debugLog);
                 debugLog.displayLog("取到的进货新单号：" + pchShtSheetId, "");
-                av = av + "  取到的进货新单号：" + pchShtSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的进货新单号：" + pchShtSheetId;
             }
             catch (Exception ex)
             {

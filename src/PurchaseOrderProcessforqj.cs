@@ -34,7 +34,7 @@ namespace StoreManager.PurchaseOrderProcess
                 }
                 
                 debugLog.displayLog("取到的采购计划新单号：" + jjInnerOrderId, "");
-                av = av + "  取到的采购计划新单号：" + jjInnerOrderId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的采购计划新单号：" + jjInnerOrderId;
             }
             catch (Exception e)
             {
@@ -64,7 +64,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBiLLNoNoForbzl("GO", ref jrInnerOrderId, ref jrOrderId);
                 debugLog.displayLog("取到的收货管理新单号：" + jrInnerOrderId, "");
-                av = av + "  取到的收货管理新单号：" + jrInnerOrderId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的收货管理新单号：" + jrInnerOrderId;
             }
             catch (Exception e)
             {

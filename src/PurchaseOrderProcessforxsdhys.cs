@@ -130,7 +130,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchPlanSheetId = getHYSNewSheetIdByProcedure(jOrder["OprSign"].ToString(), jOrder["DbSign"].ToString(), "pch_plan_id");
                 debugLog.displayLog("取到的采购计划新单号：" + pchPlanSheetId, "");
-                av = av + "取到的采购计划新单号：" + pchPlanSheetId;
+                fetchedSheetIds = fetchedSheetIds + "取到的采购计划新单号：" + pchPlanSheetId;
             }
             catch (Exception error)
             {
@@ -160,7 +160,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchOrdTmpSheetId = getHYSNewSheetIdByProcedure(jOrder["OprSign"].ToString(), jOrder["DbSign"].ToString(), "PchOrder_id");
                 debugLog.displayLog("取到的采购记录新单号：" + pchOrdTmpSheetId, "");
-                av = av + " 取到的采购记录新单号：" + pchOrdTmpSheetId;
+                fetchedSheetIds = fetchedSheetIds + " 取到的采购记录新单号：" + pchOrdTmpSheetId;
             }
             catch (Exception error)
             {
@@ -190,7 +190,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchTransSheetId = getHYSNewSheetIdByProcedure(jOrder["OprSign"].ToString(), jOrder["DbSign"].ToString(), "str_in_bill_id");
                 debugLog.displayLog("取到的收货管理新单号：" + pchTransSheetId, "");
-                av = av + "  取到的收货管理新单号：" + pchTransSheetId;
+                fetchedSheetIds = fetchedSheetIds + "  取到的收货管理新单号：" + pchTransSheetId;
             }
             catch (Exception error)
             {

@@ -27,7 +27,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JR", ref jrInnerOrderId, ref jrOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货管理新单号：" + jrInnerOrderId, "");
-                av += "  取到的收货管理新单号：" + jrInnerOrderId;
+                fetchedSheetIds += "  取到的收货管理新单号：" + jrInnerOrderId;
             }
             catch (Exception ex)
             {

@@ -20,7 +20,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JD", ref jdInnerOrderId, ref jdOrderId, sqlConn, sqlCmd, debugLog);
                 debugLog.displayLog("取到的采购记录新单号：" + jdInnerOrderId, "");
-                av += "  取到的采购记录新单号：" + jdInnerOrderId;
+                fetchedSheetIds += "  取到的采购记录新单号：" + jdInnerOrderId;
             }
             catch (Exception ex)
             {

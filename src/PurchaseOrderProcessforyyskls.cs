@@ -20,7 +20,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 getNewBillNoNo("JH", ref jdInnerOrderId, ref jdOrderId, sqlConn, sqlCmd);
                 debugLog.displayLog("取到的进货记录新单号：" + jdInnerOrderId, "");
-                av += "  取到的进货记录新单号：" + jdInnerOrderId;
+                fetchedSheetIds += "  取到的进货记录新单号：" + jdInnerOrderId;
             }
             catch (Exception ex)
             {

@@ -166,9 +166,9 @@ namespace StoreManager
             return Newmain;
         }
 
-        public static void setDb(string storeName)
+        public static void setDb(string dbName)
         {
-            db = storeName;
+            db = dbName;
         }
 
         public static string getDb()
@@ -206,9 +206,9 @@ namespace StoreManager
             return isSelfStarting;
         }
 
-        public static void setDomain(string storeName)
+        public static void setDomain(string domainName)
         {
-            domain = storeName;
+            domain = domainName;
         }
 
         public static string getDomain()
@@ -226,9 +226,9 @@ namespace StoreManager
             return isMainSettingFormShow;
         }
 
-        public static void setSqlConnString(string storeName)
+        public static void setSqlConnString(string connString)
         {
-            sqlConnString = storeName;
+            sqlConnString = connString;
         }
 
         public static string getSqlConnString()

@@ -41,9 +41,9 @@ namespace StoreManager
         /// </summary>
         protected string jjOrderId="";
         /// <summary>
-        /// 记录采购业务日期
+        /// 已取到的各单号 取号出错时写进异常信息
         /// </summary>
-        protected string av = "";
+        protected string fetchedSheetIds = "";
         /// <summary>
         /// 当前订单的处理记录
         /// </summary>
@@ -74,7 +74,7 @@ namespace StoreManager
 
                 throw new Exception("socket收到的一键入库数据为空");
             }
-            JObject jData = (JObject)(AllOrderData["data"]);
+            JObject jData = (JObject)AllOrderData["data"];
 
             debugLog.displayLog("开始进行入库相关的额外下拉列表的处理", "");
 
@@ -1061,14 +1061,12 @@ namespace StoreManager
 
                 debugLog.displayLog("socket收到的药品首营资料信息为空", "[异常]");
 
-                Dictionary<string, object> temparamDict = new Dictionary<string, object>();
-                temparamDict["drugCode"] = "";
 
                 SqlProcessor.uploadStoreErrorLog("socket收到的药品首营资料信息为空", "proRemoteOrder");
 
                 return isSuccessful;
             }
-            JObject jData = (JObject)(requstObj["data"]);
+            JObject jData = (JObject)requstObj["data"];
 
             if (!string.IsNullOrEmpty(SysConfigRequest.Instance.SqlStrForDrugAllSortList))
             {
@@ -1114,8 +1112,6 @@ namespace StoreManager
                     string logStr = string.Format("新建首营属性类别列表的处理失败 错误为:{0}", ex.Message.ToString());
                     debugLog.displayLog(logStr, "[异常]");
 
-                    Dictionary<string, object> temparamDict = new Dictionary<string, object>();
-                    temparamDict["drugCode"] = "";
 
 
                     SqlProcessor.uploadStoreErrorLog(logStr, "proRemoteOrder");
@@ -1144,8 +1140,6 @@ namespace StoreManager
                     string logError = string.Format("新建首营获取的商品编码sql为空");
                     debugLog.displayLog(logError, "[异常]");
 
-                    Dictionary<string, object> temparamDict = new Dictionary<string, object>();
-                    temparamDict["drugCode"] = "";
 
 
                     SqlProcessor.uploadStoreErrorLog(logError, "proRemoteOrder");
@@ -1170,8 +1164,6 @@ namespace StoreManager
                     string logError = string.Format("新建首营获取的商品编码为空");
                     debugLog.displayLog(logError, "");
 
-                    Dictionary<string, object> temparamDict = new Dictionary<string, object>();
-                    temparamDict["drugCode"] = "";
 
 
                     SqlProcessor.uploadStoreErrorLog(logError, "proRemoteOrder");
@@ -1189,8 +1181,6 @@ namespace StoreManager
                 string logStr = string.Format("新建首营获取的商品编码出错 错误为:{0}", ex.Message.ToString());
                 debugLog.displayLog(logStr, "");
 
-                Dictionary<string, object> temparamDict = new Dictionary<string, object>();
-                temparamDict["drugCode"] = "";
 
 
                 SqlProcessor.uploadStoreErrorLog(logStr, "proRemoteOrder");
@@ -1214,7 +1204,7 @@ namespace StoreManager
 
             debugLog.displayLog("药品首营开始查重", "");
 
-            JObject jData = (JObject)(requstObj["data"]);
+            JObject jData = (JObject)requstObj["data"];
 
             Dictionary<string, object> temparamDict = new Dictionary<string, object>();
             temparamDict["drugCode"] = jData["drugCode"].ToString();
@@ -1262,7 +1252,7 @@ namespace StoreManager
 
             debugLog.displayLog("开始创建药品首营", "");
 
-            JObject jData = (JObject)(requstObj["data"]);
+            JObject jData = (JObject)requstObj["data"];
 
             string sqlStr = SysConfigRequest.Instance.SqlStrForCreateDrugInfo;
 
@@ -1360,7 +1350,7 @@ namespace StoreManager
 
             debugLog.displayLog("开始修改药品价格", "");
 
-            JObject jData = (JObject)(requstObj["data"]);
+            JObject jData = (JObject)requstObj["data"];
 
             string sqlStr = SysConfigRequest.Instance.SqlforUpdateDrugPrice;
 

@@ -168,7 +168,6 @@ namespace StoreManager
         private List<string> GetQuickFromFolder(string directory, string targetPath)
         {
             List<string> quickFiles = new List<string>();
-            quickFiles.Clear();
 
             string[] files = System.IO.Directory.GetFiles(directory, "*.lnk");
             // An empty folder yields an empty list. A missing folder makes GetFiles throw

@@ -7,7 +7,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 namespace StoreManager
 {
-    public class Update : object
+    public class Update
     {
         private int NO_UPDATE, UPDATE_NEW=1, UPDATE_NEWEST=2;
         private string curVersion = "0.0";
@@ -48,7 +48,7 @@ namespace StoreManager
 
             }
 
-            proThreadForUpdate = new Thread(new System.Threading.ThreadStart(startWorkForUpdate));
+            proThreadForUpdate = new Thread(new ThreadStart(startWorkForUpdate));
             proThreadForUpdate.IsBackground = true;
             proThreadForUpdate.Start(); 
         }
@@ -104,7 +104,7 @@ namespace StoreManager
             bool isExistUpdateFile = false;
             int updateNew = UPDATE_NEW;
             //如果是手动升级 收到后台客户端下发的强制升级业务数据需要重置本次的升级策略
-            if (isUpdateByHand == true)
+            if (isUpdateByHand)
             {
                 UPDATE_NEW = SysConfigRequest.Instance.IsForceUpdateNew;
             }
@@ -186,7 +186,7 @@ namespace StoreManager
                 }
                 SqlProcessor.uploadStoreErrorLog("获取升级版本信息出现异常：" + ex.Message, "startWorkForUpdate");
             }
-            if (isUpdateByHand == true)
+            if (isUpdateByHand)
             {
                 UPDATE_NEW = updateNew;
             }
@@ -381,11 +381,11 @@ namespace StoreManager
                 HttpWebResponse wResp = wReq.GetResponse() as HttpWebResponse;
                 s = wResp.GetResponseStream();
                 byte[] bytes = new byte[1024];
-                int size = s.Read(bytes, 0, (int)bytes.Length);
+                int size = s.Read(bytes, 0, bytes.Length);
                 while (size > 0)
                 {
                     fs.Write(bytes, 0, size);
-                    size = s.Read(bytes, 0, (int)bytes.Length);
+                    size = s.Read(bytes, 0, bytes.Length);
                 }
                 fs.Close();
                 s.Close();
