@@ -707,10 +707,10 @@ namespace StoreManager
                                 ArrayList matchDbnames = new ArrayList();
                                 ArrayList matchpchByDayDbnames = new ArrayList();
                                 DataTable dt = new DataTable();
-                                System.Data.SqlClient.SqlDataAdapter cmd = new System.Data.SqlClient.SqlDataAdapter("select name from master..sysdatabases where status>=0", sqlSvrConn);
-                                lock (cmd)
+                                System.Data.SqlClient.SqlDataAdapter dbListAdapter = new System.Data.SqlClient.SqlDataAdapter("select name from master..sysdatabases where status>=0", sqlSvrConn);
+                                lock (dbListAdapter)
                                 {
-                                    cmd.Fill(dt);
+                                    dbListAdapter.Fill(dt);
                                 }
                                 foreach (DataRow dr in dt.Rows)
                                 {
@@ -723,11 +723,11 @@ namespace StoreManager
                                     {
                                         string checkDbHasTableSql = string.Format("Select COUNT(*) from [{0}]..sysObjects Where xtype='U'and [name]<>'dtproperties' and name=@tableName", name);
                                         DataTable sqlTable = new DataTable();
-                                        System.Data.SqlClient.SqlDataAdapter sqlCmd = new System.Data.SqlClient.SqlDataAdapter(checkDbHasTableSql, sqlSvrConn);
-                                        sqlCmd.SelectCommand.Parameters.AddWithValue("@tableName", getUsingTable()["UsingTableName"].ToString());
-                                        lock (cmd)
+                                        System.Data.SqlClient.SqlDataAdapter sqlAdapter = new System.Data.SqlClient.SqlDataAdapter(checkDbHasTableSql, sqlSvrConn);
+                                        sqlAdapter.SelectCommand.Parameters.AddWithValue("@tableName", getUsingTable()["UsingTableName"].ToString());
+                                        lock (dbListAdapter)
                                         {
-                                            sqlCmd.Fill(sqlTable);
+                                            sqlAdapter.Fill(sqlTable);
                                         }
 
                                         foreach (DataRow dr in sqlTable.Rows)
@@ -749,10 +749,10 @@ namespace StoreManager
                                                                                                                                                                getUsingTable()["UsingTableName"].ToString(),
                                                                                                                                                                getUsingTable()["TimeColumnName"].ToString());
                                         DataTable sqlTable = new DataTable();
-                                        System.Data.SqlClient.SqlDataAdapter sqlCmd = new System.Data.SqlClient.SqlDataAdapter(checkDbHasTodayPchDataSql, sqlSvrConn);
-                                        lock (cmd)
+                                        System.Data.SqlClient.SqlDataAdapter sqlAdapter = new System.Data.SqlClient.SqlDataAdapter(checkDbHasTodayPchDataSql, sqlSvrConn);
+                                        lock (dbListAdapter)
                                         {
-                                            sqlCmd.Fill(sqlTable);
+                                            sqlAdapter.Fill(sqlTable);
                                         }
 
                                         foreach (DataRow dr in sqlTable.Rows)
@@ -797,10 +797,10 @@ namespace StoreManager
                                                 string tdbName = matchDbnames[i].ToString();
                                                 string getCountSql = string.Format("select COUNT(*) from [{0}]..{1}", tdbName, getUsingTable()["UsingTableName"].ToString());
                                                 DataTable sqlTable = new DataTable();
-                                                System.Data.SqlClient.SqlDataAdapter sqlCmd = new System.Data.SqlClient.SqlDataAdapter(getCountSql, sqlSvrConn);
-                                                lock (cmd)
+                                                System.Data.SqlClient.SqlDataAdapter sqlAdapter = new System.Data.SqlClient.SqlDataAdapter(getCountSql, sqlSvrConn);
+                                                lock (dbListAdapter)
                                                 {
-                                                    sqlCmd.Fill(sqlTable);
+                                                    sqlAdapter.Fill(sqlTable);
                                                 }
 
                                                 int temCountNum = int.Parse((sqlTable.Rows[0][0] == null ? "0" : sqlTable.Rows[0][0].ToString()));
@@ -837,13 +837,13 @@ namespace StoreManager
                         return dbName;
                     case "mysql":
                         connectionParam = "server={0};port={1};database={2};user id={3}; password={4};CharSet=utf8; ";
-                        object[] testObj = { (string.IsNullOrEmpty(getDefaultDBParam()["host"].ToString()) ? "127.0.0.1" : getDefaultDBParam()["host"].ToString().Split(',')[0]),
+                        object[] mysqlParams = { (string.IsNullOrEmpty(getDefaultDBParam()["host"].ToString()) ? "127.0.0.1" : getDefaultDBParam()["host"].ToString().Split(',')[0]),
                                  getDefaultDBParam()["host"].ToString().Contains(",") ? getDefaultDBParam()["host"].ToString().Split(',')[1] : "3306",
                                  "information_schema",
                                  string.IsNullOrEmpty(getDefaultDBParam()["user"].ToString()) ? "mysql" : getDefaultDBParam()["user"].ToString(),
                                  string.IsNullOrEmpty(getDefaultDBParam()["pw"].ToString()) ? "" : getDefaultDBParam()["pw"].ToString() };
 
-                        MySql.Data.MySqlClient.MySqlConnection mysqlConn = new MySql.Data.MySqlClient.MySqlConnection(string.Format(connectionParam, testObj));
+                        MySql.Data.MySqlClient.MySqlConnection mysqlConn = new MySql.Data.MySqlClient.MySqlConnection(string.Format(connectionParam, mysqlParams));
                         if (mysqlConn.State == ConnectionState.Closed)
                         {
                             try
@@ -855,10 +855,10 @@ namespace StoreManager
                                 ArrayList matchDbnames = new ArrayList();
                                 ArrayList matchpchByDayDbnames = new ArrayList();
                                 DataTable dt = new DataTable();
-                                MySql.Data.MySqlClient.MySqlDataAdapter mysqlCmd = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand("show databases;", mysqlConn));
-                                lock (mysqlCmd)
+                                MySql.Data.MySqlClient.MySqlDataAdapter dbListAdapter = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand("show databases;", mysqlConn));
+                                lock (dbListAdapter)
                                 {
-                                    mysqlCmd.Fill(dt);
+                                    dbListAdapter.Fill(dt);
                                 }
 
                                 foreach (DataRow dr in dt.Rows)
@@ -876,10 +876,10 @@ namespace StoreManager
                                         MySql.Data.MySqlClient.MySqlCommand checkCmd = new MySql.Data.MySqlClient.MySqlCommand(checkDbHasTableSql, mysqlConn);
                                         checkCmd.Parameters.AddWithValue("@schema", name);
                                         checkCmd.Parameters.AddWithValue("@tableName", getUsingTable()["UsingTableName"].ToString());
-                                        MySql.Data.MySqlClient.MySqlDataAdapter mysqlCont = new MySql.Data.MySqlClient.MySqlDataAdapter(checkCmd);
-                                        lock (mysqlCmd)
+                                        MySql.Data.MySqlClient.MySqlDataAdapter mysqlAdapter = new MySql.Data.MySqlClient.MySqlDataAdapter(checkCmd);
+                                        lock (dbListAdapter)
                                         {
-                                            mysqlCont.Fill(sqltable);
+                                            mysqlAdapter.Fill(sqltable);
                                         }
 
                                         foreach (DataRow dr in sqltable.Rows)
@@ -901,10 +901,10 @@ namespace StoreManager
                                                                                                                                                                getUsingTable()["UsingTableName"].ToString(),
                                                                                                                                                                getUsingTable()["TimeColumnName"].ToString());
                                         DataTable sqlTable = new DataTable();
-                                        MySql.Data.MySqlClient.MySqlDataAdapter mysqlCont = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand(checkDbHasTodayPchDataSql, mysqlConn));
-                                        lock (mysqlCmd)
+                                        MySql.Data.MySqlClient.MySqlDataAdapter mysqlAdapter = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand(checkDbHasTodayPchDataSql, mysqlConn));
+                                        lock (dbListAdapter)
                                         {
-                                            mysqlCont.Fill(sqlTable);
+                                            mysqlAdapter.Fill(sqlTable);
                                         }
 
                                         foreach (DataRow dr in sqlTable.Rows)
@@ -946,10 +946,10 @@ namespace StoreManager
                                                 string tdbName = matchDbnames[i].ToString();
                                                 string getCountSql = string.Format("select COUNT(*) from {0}.{1}", tdbName, getUsingTable()["UsingTableName"].ToString());
                                                 DataTable sqlTable = new DataTable();
-                                                MySql.Data.MySqlClient.MySqlDataAdapter mysqlCont = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand(getCountSql, mysqlConn));
-                                                lock (mysqlCmd)
+                                                MySql.Data.MySqlClient.MySqlDataAdapter mysqlAdapter = new MySql.Data.MySqlClient.MySqlDataAdapter(new MySql.Data.MySqlClient.MySqlCommand(getCountSql, mysqlConn));
+                                                lock (dbListAdapter)
                                                 {
-                                                    mysqlCont.Fill(sqlTable);
+                                                    mysqlAdapter.Fill(sqlTable);
                                                 }
 
                                                 int temCountNum = int.Parse((sqlTable.Rows[0][0] == null ? "0" : sqlTable.Rows[0][0].ToString()));
