@@ -21,7 +21,7 @@ namespace StoreManager
             drugstoreId = Global.getDrugStoreID();
 
             string zdyUpdateFullPath = Application.StartupPath + "\\update-zdyV1.exe";
-            string zdyUpdateUlr = "";
+            string zdyUpdateUrl = "";
             //指定更新程序存放路径  在启动界面 程序启动时 需要检测更新程序是否存在
             if (!File.Exists(zdyUpdateFullPath))
             {
@@ -32,7 +32,7 @@ namespace StoreManager
                     {
                         Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(测试服)上拉取下载", "");
                     }
-                    zdyUpdateUlr = "https://dl.update-host.example/package/dian/test-update/update-zdyV1.exe";
+                    zdyUpdateUrl = "https://dl.update-host.example/package/dian/test-update/update-zdyV1.exe";
                 }
                 else
                 {
@@ -40,11 +40,11 @@ namespace StoreManager
                     {
                         Global.getNewMain().DebugLog.displayLog("发现升级程序不存在时 从服务器(正式服)上拉取下载", "");
                     }
-                    zdyUpdateUlr = "https://dl.update-host.example/package/dian/prod-update/update-zdyV1.exe";
+                    zdyUpdateUrl = "https://dl.update-host.example/package/dian/prod-update/update-zdyV1.exe";
                 }
                 
 
-                HttpDownload(zdyUpdateUlr, zdyUpdateFullPath);
+                HttpDownload(zdyUpdateUrl, zdyUpdateFullPath);
 
             }
 
@@ -137,7 +137,7 @@ namespace StoreManager
                                 }
                                 SqlProcessor.uploadStoreErrorLog("存在运行的升级程序 结束成功 启动升级程序", "startWorkForUpdate");
                                 //启动下载好的升级程序                             
-                                startProcss(uptPath, drugstoreId.ToString() + " " + url_update + " " + Process.GetCurrentProcess().ProcessName + " " + Global.getDomain());
+                                startProcess(uptPath, drugstoreId.ToString() + " " + url_update + " " + Process.GetCurrentProcess().ProcessName + " " + Global.getDomain());
                             }
                             else
                             {
@@ -157,7 +157,7 @@ namespace StoreManager
                             SqlProcessor.uploadStoreErrorLog("升级程序没有在运行 直接启动升级程序", "startWorkForUpdate");
 
                            // 启动下载好的升级程序
-                            startProcss(uptPath, drugstoreId.ToString() + " " + url_update + " " + Process.GetCurrentProcess().ProcessName + " " + Global.getDomain());
+                            startProcess(uptPath, drugstoreId.ToString() + " " + url_update + " " + Process.GetCurrentProcess().ProcessName + " " + Global.getDomain());
                         }
                     }else
                     {
@@ -351,7 +351,7 @@ namespace StoreManager
             return res;            
         }
         //启动外部进程
-        public static bool startProcss(string fileName, string arg)
+        public static bool startProcess(string fileName, string arg)
         {
             Process p = new Process();
             p.StartInfo.FileName = fileName;
