@@ -40,7 +40,7 @@ namespace StoreManager.PurchaseOrderProcess
         /// <param name="isPlanCheck"></param>
         /// <param name="debugLog"></param>
         /// <returns></returns>
-        public override Boolean IsEnterPcnPlan(JObject jOrder,Boolean isPlanCheck, Log debugLog)
+        public override Boolean IsEnterPchPlan(JObject jOrder,Boolean isPlanCheck, Log debugLog)
         {
             return isPlanCheck && (!SysConfigRequest.Instance.SqlStrForInsertPchPlanOrder.Equals("") || !SysConfigRequest.Instance.SqlStrForInsertPchPlanDetail.Equals("")
                 || !SysConfigRequest.Instance.SqlStrForUpdatePchPlanOrder.Equals("") || !SysConfigRequest.Instance.SqlStrForUpdatePchPlanDetail.Equals(""));

@@ -85,7 +85,7 @@ namespace StoreManager.PurchaseOrderProcess
 
         }
 
-        public override bool IsEnterPcnPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
+        public override bool IsEnterPchPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
         {
             return false;
         }

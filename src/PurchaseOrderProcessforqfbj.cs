@@ -210,7 +210,7 @@ namespace StoreManager.PurchaseOrderProcess
         #region 进货计划单相关流程
         //********************** 前端进货计划单业务判断使用函数START ***********************
         // 0.1 判断是否进入进货计划单处理
-        public override bool IsEnterPcnPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
+        public override bool IsEnterPchPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
         {
             return false;
         }

@@ -217,7 +217,7 @@ namespace StoreManager.PurchaseOrderProcess
 
 
 
-        public override bool IsEnterPcnPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
+        public override bool IsEnterPchPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
         {
             //不插入补货计划单
 

@@ -171,7 +171,7 @@ namespace StoreManager
         /// <param name="isPlanCheck">采购记录开关</param>
         /// <param name="debugLog">日志类</param>
         /// <returns></returns>
-        public virtual bool IsEnterPcnPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
+        public virtual bool IsEnterPchPlan(JObject jOrder, bool isPlanCheck, Log debugLog)
         {
 
             return isPlanCheck && (!SysConfigRequest.Instance.SqlStrForInsertPchPlanOrder.Equals("") || !SysConfigRequest.Instance.SqlStrForInsertPchPlanDetail.Equals("") || !SysConfigRequest.Instance.SqlStrForUpdatePchPlanOrder.Equals("") || !SysConfigRequest.Instance.SqlStrForUpdatePchPlanDetail.Equals(""));

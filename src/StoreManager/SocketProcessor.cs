@@ -277,7 +277,7 @@ namespace StoreManager
                         orderProcess.BeforePchSht(sqlConn, sqlCmd, ref jOrder, debugLog);
                         orderProcess.proOrderInsertForPchSht(sqlConn, sqlCmd, jOrder, debugLog);
                     }
-                    if (orderProcess.IsEnterPcnPlan(jOrder, isPlanCheck, debugLog))
+                    if (orderProcess.IsEnterPchPlan(jOrder, isPlanCheck, debugLog))
                     {
                         orderProcess.BeforePchPlan(sqlConn, sqlCmd, ref jOrder, debugLog);
                         orderProcess.proOrderInsertForPchPlan(sqlConn, sqlCmd, jOrder, debugLog);
