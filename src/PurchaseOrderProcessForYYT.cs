@@ -189,7 +189,7 @@ namespace StoreManager.PurchaseOrderProcess
                 pchShtSheetId = this.getNewSheetIdByProcedureForYaoYiTongNew("26", sqlCmd, debugLog);
                 smpid = this.getNewSmpId(sqlCmd, "");
                 debugLog.displayLog("取到的收货单号：" + pchShtSheetId, "");
-                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchShtSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchShtSheetId;
             }
             catch (Exception ex)
             {
@@ -408,7 +408,7 @@ namespace StoreManager.PurchaseOrderProcess
               
 
                 debugLog.displayLog("取到的收货单号：" + pchPlanSheetId, "");
-                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchPlanSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchPlanSheetId;
             }
             catch (Exception ex)
             {
@@ -587,7 +587,7 @@ namespace StoreManager.PurchaseOrderProcess
             {
                 pchOrdTmpSheetId = this.getNewSheetIdByProcedureForYaoYiTongNew("20", sqlCmd, debugLog);
                 debugLog.displayLog("取到的收货单号：" + pchOrdTmpSheetId, "");
-                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchOrdTmpSheetId; ;
+                this.fetchedSheetIds = this.fetchedSheetIds + "  取到的收货单号：" + pchOrdTmpSheetId;
             }
             catch (Exception ex)
             {

@@ -15,7 +15,7 @@ namespace StoreManager.PurchaseOrderProcess
             try
             { 
                 string getShtNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtDetail;
-                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null,"获取采购计划NO"); ;
+                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null,"获取采购计划NO");
                 string shtNo = GetResultStrinFormSQL(getShtNo, sqlCmd);
 
                 if (!string.IsNullOrEmpty(shtNo))

@@ -14,7 +14,7 @@ namespace StoreManager.PurchaseOrderProcess
             try
             {
                 string getShtNo = SysConfigRequest.Instance.SqlStrForUpdatePchShtOtherItem;
-                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null,"获取采购订单NO"); ;
+                getShtNo = JsonProcess.replaceStr(getShtNo, jOrder, null,"获取采购订单NO");
                 string shtNo = GetResultStrinFormSQL(getShtNo, sqlCmd);
                 if (!string.IsNullOrEmpty(shtNo))
                 {
